@@ -1,0 +1,70 @@
+using System;
+using System.Net;
+using System.Threading;
+using Com.Evdanor.Evdanor_transfer.Logging;
+using Com.Evdanor.Evdanor_transfer.Utils.Task;
+
+namespace Com.Evdanor.Evdanor_transfer.Network
+{
+    /// <summary>
+    /// This class is basically a simplified webserver !
+    /// 
+    /// You inputr the function you want to answer with, starts the server and handles all connections !
+    /// (You don't have to check exceptions for stream closing etc)
+    /// </summary>
+    public class HttpSimpleServer
+    {
+        public delegate void HttpCallable(HttpListenerRequest inputRequest, HttpListenerResponse response);
+
+        private readonly BrainTask _task;
+        private readonly HttpCallable _function;
+        private readonly HttpListener _listener;
+
+        public HttpSimpleServer(BrainTask task, HttpCallable answer, string listen)
+        {
+            _function = answer;
+            _task = task;
+
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(listen);
+            // The loop starts on its own task right from the constructor, so the listener starts
+            // as soon as the server is built.
+            _task.Start(MainLoop, ThreadPriority.Normal);
+        }
+
+        private void MainLoop()
+        {
+            _listener.Start();
+
+            while (!_task.IsStop())
+            {
+                try
+                {
+                    // Blocks until a request arrives. After Stop aborts the listener, this throws;
+                    // the exception is logged and the loop checks IsStop again.
+                    HttpListenerContext ctx = _listener.GetContext();
+                    _task.AddBrainTask("handler").Start(() =>
+                    {
+                        _function(ctx.Request, ctx.Response);
+                        // The content type is set after the handler runs. If the handler has
+                        // already written the body, the headers are already sent.
+                        ctx.Response.ContentType = "application/json";
+                        ctx.Response.Close();
+                    }, ThreadPriority.Normal);
+                }
+                catch(Exception e)
+                {
+                    LoggerManager.Log.Warning(e);
+                }
+            }
+            _listener.Stop();
+        }
+
+        public void Stop()
+        {
+            // Abort wakes up the blocked GetContext. Without a task stop as well, the loop keeps
+            // catching exceptions.
+            _listener.Abort();
+        }
+    }
+}

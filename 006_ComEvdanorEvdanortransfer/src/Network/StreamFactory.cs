@@ -1,0 +1,87 @@
+using System.IO;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using Com.Evdanor.Evdanor_transfer.SSO;
+using Com.Evdanor.Evdanor_transfer.Utils;
+
+namespace Com.Evdanor.Evdanor_transfer.Network
+{
+    /// <summary>
+    /// Tool to get a Stream (Network or File) from a server configuration
+    /// </summary>
+    public class StreamFactory : IStreamFactory
+    {
+        public Stream GetStream(IServerConfiguration self, int connectionTimeout)
+        {
+            ThrottledTcpClient thCli = self.GetTcpClient(connectionTimeout);
+            SslStream stream;
+            switch (self.Protocol)
+            {
+                case ProtocolType.Https:
+                case ProtocolType.HttpsUnsecure:
+                    stream = thCli.GetSslStream(
+                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
+
+                    try
+                    {
+                        // The last argument turns on certificate revocation checking; the callback
+                        // makes the final decision.
+                        stream.AuthenticateAsClient(HttpTools.GetHost(self.UrlHost), null, TlsVersionSelector.AllowedTls, true);
+                    }
+                    catch (System.Exception e)
+                    {
+                        throw new System.Exception("Failed setting up a secure HTTPS connections, see inner exception for more details\r\n", e);
+                    }
+
+                    return stream;
+                // Mutual TLS: the stored PEM certificate is given the stored RSA private key, so
+                // it can be used as a client certificate.
+                case ProtocolType.HttpsEvdanor:
+
+                    X509Certificate2 certif;
+                    X509Certificate2Collection certs;
+                    try
+                    {
+                        stream = thCli.GetSslStream(
+                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
+
+                        certif = new X509Certificate2(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(self.Guid)))
+                        {
+                            // The key must be an RSA CRT key; any other type turns into null
+                            // through "as".
+                            PrivateKey = Org.BouncyCastle.Security.DotNetUtilities.ToRSA(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
+                        };
+                    }
+                    catch (System.Exception e)
+                    {
+                        throw new System.Exception("Certificate for the inputed server is not set yet ! You may need to wait a bit more ...\r\n", e);
+                    }
+                    if (!certif.HasPrivateKey)
+                    {
+                        Logging.LoggerManager.Log.Info("No private key in certificate");
+                    }
+                    certs = new X509Certificate2Collection(new[] { certif });
+
+                    try
+                    {
+                        Logging.LoggerManager.Log.Write(Logging.LoggerLevel.MegaTrace, "[TLS] : Authenticating as client to : " + HttpTools.GetHost(self.UrlHost));
+                        stream.AuthenticateAsClient(HttpTools.GetHost(self.UrlHost), certs, TlsVersionSelector.AllowedEvdanorTls, true);
+                    }
+                    catch (System.Exception e)
+                    {
+                        throw new System.Exception("Failed setting up a secure HTTPS connections, see inner exception for more details\r\n", e);
+                    }
+                    // Even when the handshake succeeds, the connection is refused unless the
+                    // server also took our client certificate.
+                    if (!stream.IsMutuallyAuthenticated)
+                    {
+                        throw new System.Exception("Failed to get both client and server to authenticate !");
+                    }
+                    return stream;
+                default: //Other stream types currently unhandled
+                    // Plain TCP for any other protocol, with no TLS at all.
+                    return thCli.GetStream();
+            }
+        }
+    }
+}
