@@ -56,7 +56,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 LoggerManager.Log.SetMaxLogFileNumber(serviceSetting.maxLogFileNumber);
                 LoggerManager.Log.SetMaxLogFileSize(serviceSetting.maxLogFileSize);
                 LoggerManager.Log.SetFile(Path.Combine(executableDirectory, TransferManager.DefaultLogDirectory, TransferManager.DefaultLogFile));
-                LoggerManager.Log.SetOutputLevel(LoggerLevel.INFO);
+                LoggerManager.Log.SetOutputLevel(LoggerLevel.Info);
                 LoggerManager.Log.EnableLogArchive(true);
                 
                 // We get back last configuration !
@@ -231,7 +231,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             //
 
             SsoAuthentificator ssoManager = new SsoAuthentificator(serverConnecting.Server.UrlHost);
-            EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_REQUEST_CONFIGURATION);
+            EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.NotConfigured);
 
             // Posting first request
             string result;
@@ -246,7 +246,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 throw e2;
             }
 
-            EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_WAIT_USER_CONNECTION);
+            EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.WaitingForSsoOnboarding);
             LoggerManager.Log.Warning("Url for configuring the server is : " + result);
 
             //
@@ -268,19 +268,19 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                     string wait = ssoManager.WaitForCompletion(currentTask);
                     SsoJson x = ConfigurationManager.Deserialize<SsoJson>(wait);
 
-                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_GENERATING_TLS_KEYS);
+                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.GeneratingKeys);
                     genKeyTask.WaitEnd(TimeSpan.FromSeconds(30));
-                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_REQUEST_TLS_CERTIFICATE);
+                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.GeneratingCsr);
                     string json = ssoManager.GetCertificate(currentTask, x, pair.Public, pair.Private);
 
                     // We save the result to the shared manager, so GUI can ask it !
                     EvdanorAuthManager.Singleton.Add(serverGuid, x, json, pair);
-                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_FINISHED);
+                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.Configured);
                 }
                 catch (Exception e)
                 {
                     LoggerManager.Log.Error(e);
-                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.AUTH_REQUEST_CONFIGURATION);
+                    EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.NotConfigured);
                 }
             });
 
@@ -303,7 +303,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 TampixAndProductName = "",
             };
 
-            if (serverData.ServerAuthStatus == BrainAuthStatus.AUTH_FINISHED)
+            if (serverData.ServerAuthStatus == BrainAuthStatus.Configured)
             {
                 SsoJson data = EvdanorAuthManager.Singleton.GetProductInfo(serverGuid);
                 if (data == null)
@@ -360,7 +360,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             
             // We authenticate requests that are not 'hasKey / checkKey'
             bool toAuthenticate = true;
-            if (requestType == HttpType.GET)
+            if (requestType == HttpType.Get)
             {
                 if (requestFunction.Equals("/hasKey") || requestFunction.Equals("/checkKey"))
                 {
@@ -377,7 +377,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 }
                 catch (Exception e)
                 {
-                    LoggerManager.Log.Write(LoggerLevel.WARNING, e);
+                    LoggerManager.Log.Write(LoggerLevel.Warning, e);
                     HandleHttpReturn(output, 401, "Authentication of Evdanor-Transfer failed : this data is private");
                     return;
                 }
@@ -402,7 +402,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             }
 
             // GET handling
-            if (requestType == HttpType.GET)
+            if (requestType == HttpType.Get)
             {
                 // We get back actual password here
                 SecureString password = EvdanorTransfer.MainAppLauncher.serviceSecret.SecurePassword;
@@ -478,7 +478,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 }
             }
             // Post handling
-            else if (requestType == HttpType.POST)
+            else if (requestType == HttpType.Post)
             {
                 // We decrypt body !
                 try
@@ -547,7 +547,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 CommunicationClass.FilesCache.SetMaxEntry(0);
             }
 
-            LoggerManager.Log.Write(LoggerLevel.DEBUG, $"{fatherTask} sending back to interface : '{output.StatusCode} {response}'\nIn response to : '{requestType} {requestFunction}'");
+            LoggerManager.Log.Write(LoggerLevel.Debug, $"{fatherTask} sending back to interface : '{output.StatusCode} {response}'\nIn response to : '{requestType} {requestFunction}'");
             if (!String.IsNullOrEmpty(response))
             {
                 byte[] buffer2 = System.Text.Encoding.UTF8.GetBytes(response);
@@ -574,7 +574,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 {
                     Exception e2 = new Exception("[Communication] Service failed responding to the UI", e);
                     LoggerManager.Log.Warning(e2);
-                    HandleHttpReturn(output, 500, ExceptionTool.GetExceptionString(LoggerLevel.WARNING, e));
+                    HandleHttpReturn(output, 500, ExceptionTool.GetExceptionString(LoggerLevel.Warning, e));
                 }
             }, listeningUrl);
 

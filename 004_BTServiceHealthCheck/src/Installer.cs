@@ -38,7 +38,7 @@ namespace BT_ServiceHealthCheck
             string rpath = Path.Combine(dir, "log_install.txt");
 
             LoggerManager.Log.SetFile(rpath);
-            LoggerManager.Log.SetOutputLevel(LoggerLevel.Activity);
+            LoggerManager.Log.SetOutputLevel(LoggerLevel.Info);
             LoggerManager.Log.EnableLogArchive(false);
         }
 

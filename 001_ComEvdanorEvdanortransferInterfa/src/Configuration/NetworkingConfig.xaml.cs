@@ -102,7 +102,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 		{
 			// All four proxy rows show at 35 unless NoProxy hides them.
 			GridLength size = (GridLength)NetworkingConfig.GridConv.ConvertFromString("35");
-			if (_viewModel.Proxy == ProxyTypeInterface.NoProxy)
+			if (_viewModel.Proxy == ProxyTypeInterface.None)
 			{
 				size = (GridLength)NetworkingConfig.GridConv.ConvertFromString("0");
 			}

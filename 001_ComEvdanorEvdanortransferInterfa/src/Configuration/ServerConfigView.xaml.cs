@@ -113,12 +113,12 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 var status = _viewModel.GetAuthStatus();
 	            var txt = _viewModel.GetEvdanorServerData();
                 ExpandedContent.Dispatcher.Invoke(() => {
-                    if (status == SSO.BrainAuthStatus.None) {
+                    if (status == SSO.BrainAuthStatus.NotConfigured) {
                         TestButton.Height = new GridLength(0);
                         EvdanorSettingUp.Height = new GridLength(0);
                         PortSetting.Height = GridLength.Auto;
                         EvdanorSetup.Height = GridLength.Auto;
-                    } else if (status == SSO.BrainAuthStatus.Done) {
+                    } else if (status == SSO.BrainAuthStatus.Configured) {
                         TestButton.Height = GridLength.Auto;
                         EvdanorSettingUp.Height = new GridLength(0);
                         PortSetting.Height = new GridLength(0);
@@ -140,7 +140,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 	            // While auth is in progress (neither None nor Done), this keeps polling. It waits
 	            // up to 1000 ms for a stop request and reschedules unless the task was asked to
 	            // close.
-	            if (status != SSO.BrainAuthStatus.None && status != SSO.BrainAuthStatus.Done) {
+	            if (status != SSO.BrainAuthStatus.NotConfigured && status != SSO.BrainAuthStatus.Configured) {
                     task.WaitStop(1000);
                     if (!task.ShouldClose())
                         UpdateViewDetails(task);
@@ -156,15 +156,15 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         {
 	        // These two protocols take their layout from the auth status. All others use a fixed
 	        // layout, and only PATH shows the directory row.
-	        if (_viewModel.Protocol == ProtocolType.Evdanor ||
-	            _viewModel.Protocol == ProtocolType.Multi) {
+	        if (_viewModel.Protocol == ProtocolType.HttpsEvdanor ||
+	            _viewModel.Protocol == ProtocolType.SftpEvdanor) {
                 SftpDirectory.Height = new GridLength(0);
                 if (runningTask != null)
                     ExpandedContent.Dispatcher.Invoke(internalUpdateViewDetail);
                 else
 		            internalUpdateViewDetail();
             } else {
-                SftpDirectory.Height = _viewModel.Protocol == ProtocolType.PATH ? GridLength.Auto : new GridLength(0);
+                SftpDirectory.Height = _viewModel.Protocol == ProtocolType.Sftp ? GridLength.Auto : new GridLength(0);
                 GeneralConfiguration.Height = GridLength.Auto;
                 TestButton.Height = GridLength.Auto;
                 PortSetting.Height = GridLength.Auto;

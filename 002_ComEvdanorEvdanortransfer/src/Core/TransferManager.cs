@@ -52,7 +52,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core
         /// Get/Set the log level on the current LoggerManager
         /// </summary>
         [JsonProperty("LogLevel", Order = 1)]
-        [DefaultValue(LoggerLevel.INFO)]
+        [DefaultValue(LoggerLevel.Info)]
         public LoggerLevel LogLevel
         {
             get => LoggerManager.Log.GetOutputLevel();

@@ -55,11 +55,11 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         {
             // The first server that uses BrainWeb or SFTP and is currently connected wins; the
             // order of the container decides which one is used when several match.
-            IEntityContainer<Server> configurations = EntityContainer<Server>.GetEntities();
+            List<Server> configurations = EntityContainer<Server>.GetEntities(null);
             foreach (Server conf in configurations)
-                if (conf.Protocol == ProtocolType.BrainWeb || conf.Protocol == ProtocolType.Sftp)
+                if (conf.Protocol == ProtocolType.HttpsEvdanor || conf.Protocol == ProtocolType.SftpEvdanor)
                     if (EvdanorAuthManager.Singleton.GetAuthentificationStatus(conf.Guid) ==
-                        BrainAuthStatus.Connected)
+                        BrainAuthStatus.Configured)
                         return conf;
             return null;
         }
@@ -73,10 +73,10 @@ namespace Com.Evdanor.Evdanor_transfer.Update
             IServerConfiguration conf = GetEvdanorConfiguration();
             if (conf == null) return null; // Not configured, BT may be testing
             string res = "";
-            if (conf.Protocol == ProtocolType.BrainWeb)
+            if (conf.Protocol == ProtocolType.HttpsEvdanor)
             {
                 Stream stream = conf.GetStream();
-                var req = new HttpRequest(HttpType.Simple, "https://" + conf.UrlHost + "/download_sig");
+                var req = new HttpRequest(HttpType.Get, "https://" + conf.UrlHost + "/download_sig");
                 HttpResponse detail = HttpClient.GetResponse(req, task, stream);
                 // Only the first line of the response body is kept as the version key.
                 res = detail.GetBodyStr().Split('\n')[0];
@@ -127,12 +127,12 @@ namespace Com.Evdanor.Evdanor_transfer.Update
             // already found a configured server.
             IServerConfiguration conf = GetEvdanorConfiguration();
             Stream stream = conf.GetStream();
-            if (conf.Protocol == ProtocolType.BrainWeb)
+            if (conf.Protocol == ProtocolType.HttpsEvdanor)
             {
-                var dwReq = new HttpRequest(HttpType.Simple, "https://" + conf.UrlHost + "/download");
+                var dwReq = new HttpRequest(HttpType.Get, "https://" + conf.UrlHost + "/download");
                 HttpClient.Download(dwReq, path, task, stream);
 
-                var checkReq = new HttpRequest(HttpType.Simple, "https://" + conf.UrlHost + "/download_sig");
+                var checkReq = new HttpRequest(HttpType.Get, "https://" + conf.UrlHost + "/download_sig");
                 HttpResponse checksum = HttpClient.GetResponse(checkReq, task, stream);
 
                 // Returns the raw signature body; the caller trims and upper-cases it.
@@ -238,7 +238,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
 
                     // Any stored status other than None, including Error, blocks retries for that
                     // signature. A failed installer is only retried after a new one is published.
-                    if (_statusCache.Get(lastModified) != UpdateStatus.None) continue; // Already updating or up to date
+                    if (_statusCache.Get(lastModified) != UpdateStatus.NotDownloaded) continue; // Already updating or up to date
 
                     // Upgrade (will restart service if possible)
                     try

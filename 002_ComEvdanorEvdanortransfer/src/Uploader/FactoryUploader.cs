@@ -19,17 +19,17 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
 			// Each protocol maps to exactly one uploader. An unlisted value throws instead of
 			// falling back, so a new ProtocolType needs its own case here.
 			switch (conf.Protocol) {
-			case ProtocolType.HTTP:
+			case ProtocolType.Http:
 				return new HttpUploader(conf);
-			case ProtocolType.HTTPS:
+			case ProtocolType.Https:
 				return new HttpsUploader(conf);
-            case ProtocolType.HTTPS_EDGE:
+            case ProtocolType.HttpsUnsecure:
                 return new HttpsEdgeUploader(conf);
-            case ProtocolType.HTTPS_BRAIN:
+            case ProtocolType.HttpsEvdanor:
 				return new HttpsBrainUploader(conf);
-			case ProtocolType.SFTP:
+			case ProtocolType.Sftp:
 				return new SftpUploader(conf);
-			case ProtocolType.BRAIN_SFTP:
+			case ProtocolType.SftpEvdanor:
 				return new SftpBrainUploader(conf);
 			default:
 				throw new NotImplementedException("Type not implemented");
@@ -46,8 +46,8 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
 			// Only the two Brain protocols get "mac". Every other protocol, HTTPS_EDGE and SFTP
 			// included, gets "zip".
 			switch (conf.Protocol) {
-			case ProtocolType.HTTPS_BRAIN:
-			case ProtocolType.BRAIN_SFTP:
+			case ProtocolType.HttpsEvdanor:
+			case ProtocolType.SftpEvdanor:
 				return "mac";
 			default:
 				return "zip";

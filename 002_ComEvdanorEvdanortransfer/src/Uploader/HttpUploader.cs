@@ -48,7 +48,7 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
         {
             ValidateStream();
             var file = new System.IO.FileInfo(filename);
-            var request = new HttpRequest(HttpType.POST, BuildUri())
+            var request = new HttpRequest(HttpType.Post, BuildUri())
                 .AddHeader("File-Name", file.Name)
                 .AddHeader("File-Count", fileCount)
                 .AddHeader("Connection", "keep-alive")
@@ -72,7 +72,7 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
         public virtual bool TestConnection(BrainTask task)
         {
             ValidateStream();
-            var request = new HttpRequest(HttpType.GET, BuildUri())
+            var request = new HttpRequest(HttpType.Get, BuildUri())
                 .AddHeader("Accept", "*/*")
                 .AddHeader("Connection", "keep-alive");
             var response = HttpClient.GetResponse(request, task, CachedStream, Configuration.Credentials);

@@ -54,7 +54,7 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
 			if (Configuration.UrlHost.StartsWith ("transfer.")) {
 				url = "https://" + Configuration.UrlHost + "/" + productInfo.ProductId + "/upload";
 			}
-			var response = new HttpRequest(HttpType.POST, url)
+			var response = new HttpRequest(HttpType.Post, url)
                 .AddHeader("File-Name", fileInfo.Name)
                 .AddHeader("File-Count", fileCount)
                 .AddHeader("Connection", "keep-alive")

@@ -36,7 +36,7 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
 			var fileInfo = new FileInfo (filename);
             // Posts to the bare host URI from BuildUri. File-Name carries only the last part of
             // filename, without its directory.
-            response = HttpClient.GetResponse(new HttpRequest(HttpType.POST, BuildUri())
+            response = HttpClient.GetResponse(new HttpRequest(HttpType.Post, BuildUri())
                 .AddHeader("File-Name", fileInfo.Name)
                 .AddHeader("File-Count", fileCount)
                 .AddHeader("Connection", "keep-alive")

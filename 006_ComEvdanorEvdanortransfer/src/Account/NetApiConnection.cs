@@ -6,14 +6,8 @@ namespace Com.Evdanor.Evdanor_transfer.Account
     using System.Security;
 
     using Logging;
-    using Networking;
-    using Networking.Query;
-    using Networking.Response;
-    using Networking.Response.Robot;
     using Utils;
-    using Utils.Authentication;
     using Utils.Task;
-    using Utils.Xml;
 
     /// <summary>
     /// Holds one UNC path with its credentials. Dispose and the finalizer delete that connection.

@@ -57,8 +57,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 					UrlHost = uri.DnsSafeHost,
 					Port = uri.Port,
 					Protocol = uri.Scheme.Equals("http") ?
-						ProtocolType.HTTP :
-						ProtocolType.HTTPS
+						ProtocolType.Http :
+						ProtocolType.Https
 				};
 
 				// Setting a None proxy keeps GetTcpClient from falling back to

@@ -32,7 +32,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
             }
             // The dirty callback does nothing; saving happens only through the explicit Save calls
             // below.
-            _data = new Cache<Guid, EvdanorAuthJson>(fileName,true,notify_dirty:() => { });
+            _data = new Cache<Guid, EvdanorAuthJson>(fileName,true,flushFunc:() => { });
         }
 
         public AsymmetricCipherKeyPair GetKey(Guid id)
@@ -125,7 +125,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
             // computed once per id.
             if(!_cache.IsInCache(id))
             {
-                _cache.Set(id, _data.IsInCache(id) ? BrainAuthStatus.INIT : BrainAuthStatus.NOT_CONFIGURED,false);
+                _cache.Set(id, _data.IsInCache(id) ? BrainAuthStatus.Configured : BrainAuthStatus.NotConfigured,false);
             }
             return _cache.Get(id);
         }

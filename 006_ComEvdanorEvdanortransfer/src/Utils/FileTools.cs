@@ -84,7 +84,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         /// a wildcard. The value includes the trailing separator. For "C:\data\*.txt" it returns 8,
         /// the length of "C:\data\". A path with no wildcard returns its full length.
         /// </summary>
-        public static int GetLocalPathStart(string directoryName)
+        public static int GetLocalPathStart(this string directoryName)
         {
             var charPos = 0;
             if(IsStatic(directoryName))

@@ -979,7 +979,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
                     catch (Exception e)
                     {
                         Exception newE = new Exception("Could not process file : " + inFile.Name + "\r\n", e);
-                        LoggerManager.Log.Write(LoggerLevel.INFO, newE);
+                        LoggerManager.Log.Write(LoggerLevel.Info, newE);
                     }
                 }
             }

@@ -64,14 +64,14 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
             LoggerManager.Log.Trace("Building cached file status data");
             // Capacity is twice MaxFileInfo per directory; with 3 directories and 5000 entries
             // that is 30000.
-            FilesCache = new Cache<string, BtFiles>(size: 2 * transferManager.FileDownloader.DirList.Count * MaxFileInfo, onOverflow: ResetOnOverflow);
+            FilesCache = new Cache<string, BtFiles>(max: 2 * transferManager.FileDownloader.DirList.Count * MaxFileInfo, flushFunc: ResetOnOverflow);
             foreach (var file in transferManager.FileDownloader.DirList)
             {
                 foreach (var a in file.GetStatusFiles())
                 {
-                    // Overflow is not reported during the rebuild, so a large initial load cannot
-                    // reset the cache it is filling.
-                    FilesCache.Set(a.Filename, a, notifyOnOverflow: false);
+                    // Cache has no way to hold back the overflow notice, so an overflow here
+                    // resets the cache as any other does.
+                    FilesCache.Set(a.Filename, a);
                 }
             }
         }

@@ -426,7 +426,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                 {
                     // Only SSO servers due for renewal are renewed. A failure on one server is
                     // logged, and the others are still checked.
-                    if(server.Protocol == ProtocolType.Sso && EvdanorAuthManager.Singleton.NeedsRenewal(server.Guid))
+                    if(server.Protocol == ProtocolType.HttpsEvdanor && EvdanorAuthManager.Singleton.NeedsRenewal(server.Guid))
                     {
                         SsoRenew.RenewCertificate(server);
                     }

@@ -40,12 +40,12 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
       switch (type)
       {
         case ProtocolType.Https:
-        case ProtocolType.HttpsPost:
-        case ProtocolType.HttpsPut:
+        case ProtocolType.HttpsEvdanor:
+        case ProtocolType.HttpsUnsecure:
           return 443;
         case ProtocolType.Http:
           return 80;
-        case ProtocolType.HttpForOnboard:
+        case ProtocolType.SftpEvdanor:
           return 2222;
       }
       // Every protocol not listed above, SFTP included, defaults to 22.
@@ -121,12 +121,12 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
 			{
 				// For Http hosts, the stored address is cleared and resolved. Once authenticated,
 				// "onboard" in the resolved host is replaced by the product name.
-				if (Protocol == ProtocolType.Http || Protocol == ProtocolType.HttpForOnboard)
+				if (Protocol == ProtocolType.Http || Protocol == ProtocolType.SftpEvdanor)
 				{
 					_adr = EvdanorDomainManager.ClearEvdanorHost(value);
 					_localHost = EvdanorDomainManager.ResolveEvdanorHost(_adr);
 
-					if (EvdanorAuthManager.Singleton?.GetAuthentificationStatus(Guid) == BrainAuthStatus.AUTHENTIFIED)
+					if (EvdanorAuthManager.Singleton?.GetAuthentificationStatus(Guid) == BrainAuthStatus.Configured)
 						_localHost = _localHost.Replace("onboard", EvdanorAuthManager.Singleton.GetProductInfo(Guid).ProductName);
 				}
 				else

@@ -33,7 +33,7 @@ namespace CyviRia.Http.Auth.NTLM
         {
             // Flag order decides the result: extended session security wins over LM_KEY, which
             // wins over NTLM_KEY, even when several are set.
-            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_EXTENDED_SESSIONSECURITY) != 0) // Check for extended session security
+            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NegotiateExtendedSecurity) != 0) // Check for extended session security
             {
                 /* Algorithm :
                  * HMAC_MD5(session base key, concatenate(server challenge, first 8 bytes of LM response)) 
@@ -44,7 +44,7 @@ namespace CyviRia.Http.Auth.NTLM
                 // bytes when both are full length; the result is always 16 bytes.
                 return hmac.ComputeHash(serverChallenge.Concat(lmResponse.Take(8)).ToArray());
             }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_LM_KEY) != 0) // Check for LM session key negotiation
+            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NegotiateLanManagerKey) != 0) // Check for LM session key negotiation
             {
                 /* Algorithm : 
                  * concatenate(
@@ -61,7 +61,7 @@ namespace CyviRia.Http.Auth.NTLM
                 // Two 8-byte DES outputs give a 16-byte exchange key.
                 return key.Concat(key2).ToArray();
             }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_NTLM_KEY) != 0) // Check for NTLM session key negotiation
+            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_RequestNonNTSessionKey) != 0) // Check for NTLM session key negotiation
             {
                 /* Algorithm :
                  * concatenate(
@@ -115,11 +115,11 @@ namespace CyviRia.Http.Auth.NTLM
         {
             // Same precedence as ExchangeKeyNtlmV1: extended session security is checked before
             // LM_KEY.
-            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_EXTENDED_SESSIONSECURITY) != 0)
+            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NegotiateExtendedSecurity) != 0)
             {
                 return GetSealKeyNtlm2(negotiateFlags, exportedSessionKey, magic);
             }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_LM_KEY) != 0)
+            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NegotiateLanManagerKey) != 0)
             {
                 return GetSealKeyNtlm1(negotiateFlags, exportedSessionKey);
             }
@@ -140,11 +140,11 @@ namespace CyviRia.Http.Auth.NTLM
         private static byte[] GetSealKeyNtlm1(uint negotiateFlags, byte[] exportedSessionKey)
         {
             // 128 is checked before 56, so when both are set the full key is kept.
-            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_128) != 0)
+            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate128) != 0)
             {
                 return exportedSessionKey;
             }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_56) != 0)
+            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate56) != 0)
             {
                 // 56-bit: 7 key bytes plus 0xA0 gives an 8-byte key.
                 return exportedSessionKey.Take(7).Concat(new byte[] { 0xa0 }).ToArray();
@@ -169,11 +169,11 @@ namespace CyviRia.Http.Auth.NTLM
 
             // Key truncation: 16 bytes for 128-bit, 7 for 56-bit, else 5; MD5 then always gives 16
             // bytes.
-            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_128) != 0)
+            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate128) != 0)
             {
                 seal = exportedSessionKey;
             }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_56) != 0)
+            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate56) != 0)
             {
                 seal = exportedSessionKey.Take(7).ToArray();
             }

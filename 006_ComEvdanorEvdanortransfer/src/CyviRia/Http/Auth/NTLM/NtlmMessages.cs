@@ -18,9 +18,9 @@ namespace CyviRia.Http.Auth.NTLM
         /// Default flags given by the client at first request
         /// cf. https://msdn.microsoft.com/en-us/library/cc236650.aspx
         /// </summary>
-        public const uint NTLM_TYPE1_FLAGS = (uint)(NTLM_FLAGS.NTLM_NEGOTIATE_56 | NTLM_FLAGS.NTLM_NEGOTIATE_128 | NTLM_FLAGS.NTLM_NEGOTIATE_VERSION | NTLM_FLAGS.NTLM_NEGOTIATE_ALWAYS_SIGN |
-                                             NTLM_FLAGS.NTLM_NEGOTIATE_SEAL | NTLM_FLAGS.NTLM_NEGOTIATE_SIGN | NTLM_FLAGS.NTLM_REQUEST_TARGET |
-                                             NTLM_FLAGS.NTLM_NEGOTIATE_OEM | NTLM_FLAGS.NTLM_NEGOTIATE_UNICODE);
+        public const uint NTLM_TYPE1_FLAGS = (uint)(NTLM_FLAGS.NTLM_Negotiate56 | NTLM_FLAGS.NTLM_Negotiate128 | NTLM_FLAGS.NTLM_NegotiateVersion | NTLM_FLAGS.NTLM_NegotiateAlwaysSign |
+                                             NTLM_FLAGS.NTLM_NegotiateSeal | NTLM_FLAGS.NTLM_NegotiateSign | NTLM_FLAGS.NTLM_RequestTarget |
+                                             NTLM_FLAGS.NTLM_NegotiateOEM | NTLM_FLAGS.NTLM_NegotiateUnicode);
 
         /// <summary>
         /// Manage the NTLM compatibility level when the user asks us to be _more_ secure
@@ -38,13 +38,13 @@ namespace CyviRia.Http.Auth.NTLM
             {
                 case 0:
                 case 1:
-                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NEGOTIATE_EXTENDED_SESSIONSECURITY | NTLM_FLAGS.NTLM_NEGOTIATE_LM_KEY | NTLM_FLAGS.NTLM_NEGOTIATE_NTLM);
+                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NegotiateExtendedSecurity | NTLM_FLAGS.NTLM_NegotiateLanManagerKey | NTLM_FLAGS.NTLM_NegotiateNTLM);
                 case 2:
-                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NEGOTIATE_EXTENDED_SESSIONSECURITY | NTLM_FLAGS.NTLM_NEGOTIATE_NTLM);
+                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NegotiateExtendedSecurity | NTLM_FLAGS.NTLM_NegotiateNTLM);
                 case 3:
                 case 4:
                 case 5: // Called as is
-                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NEGOTIATE_EXTENDED_SESSIONSECURITY | NTLM_FLAGS.NTLM_NEGOTIATE_NTLM);
+                    return currentFlags | (uint) (NTLM_FLAGS.NTLM_NegotiateExtendedSecurity | NTLM_FLAGS.NTLM_NegotiateNTLM);
                 default:
                     throw new NotSupportedException("Compatibility invalid !");
             }
@@ -102,16 +102,16 @@ namespace CyviRia.Http.Auth.NTLM
                 // the domain value.
                 if (String.IsNullOrEmpty(domain))
                 {
-                    Flags |= (uint)NTLM_FLAGS.NTLM_NEGOTIATE_OEM_DOMAIN_SUPPLIED;
+                    Flags |= (uint)NTLM_FLAGS.NTLM_NegotiateOemDomainSupplied;
                 }
                 else
                 {
-                    Flags |= (uint)NTLM_FLAGS.NTLM_NEGOTIATE_OEM_DOMAIN_SUPPLIED;
+                    Flags |= (uint)NTLM_FLAGS.NTLM_NegotiateOemDomainSupplied;
                 }
 
                 if (!String.IsNullOrEmpty(workstation))
                 {
-                    Flags |= (uint)NTLM_FLAGS.NTLM_NEGOTIATE_OEM_WORKSTATION_SUPPLIED;
+                    Flags |= (uint)NTLM_FLAGS.NTLM_NegotiateOemWorkstationSupplied;
                 }
 
             }
@@ -141,7 +141,7 @@ namespace CyviRia.Http.Auth.NTLM
                         bw.Write(HeaderSize + (uint)this._domain.Length); // offset
 
 
-                        if ((Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_VERSION) != 0)
+                        if ((Flags & (uint)NTLM_FLAGS.NTLM_NegotiateVersion) != 0)
                         {
                             bw.Write(VersionNumber);
                         }
@@ -238,13 +238,13 @@ namespace CyviRia.Http.Auth.NTLM
                     uint offset = br.ReadUInt32(); // This is where we will read for extracting the target name
                     Flags = br.ReadUInt32(); // NTLM Flags
 
-                    if ((Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_UNICODE) != 0)
+                    if ((Flags & (uint)NTLM_FLAGS.NTLM_NegotiateUnicode) != 0)
                     {
                         // Usually the target name is Unicode, but sometimes it can be ASCII (when no character bigger than 0xFF)
                         encoding = Encoding.Unicode;
                     }
 
-                    if ((Flags & (uint)NTLM_FLAGS.NTLM_REQUEST_TARGET) != 0)
+                    if ((Flags & (uint)NTLM_FLAGS.NTLM_RequestTarget) != 0)
                     {
                         // Target name bytes are read by offset from the raw buffer, not from the
                         // stream position, so the reader stays at the fixed header fields.
@@ -263,7 +263,7 @@ namespace CyviRia.Http.Auth.NTLM
 
                     // Without TARGET_INFO, AvMap stays null; AddMic handles that through the
                     // null-conditional.
-                    if ((Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_TARGET_INFO) != 0) // Get the AvMap
+                    if ((Flags & (uint)NTLM_FLAGS.NTLM_NegotiateTargetInfo) != 0) // Get the AvMap
                     {
                         var donnees = Raw.Skip((int)offset).Take(len).ToArray();
                         AvMap = TargetInfo.UnPack(donnees);
@@ -343,7 +343,7 @@ namespace CyviRia.Http.Auth.NTLM
                 {
                     // With no domain supplied but a server target name present, REQUEST_TARGET is
                     // cleared.
-                    Flags &= ~(uint)NTLM_FLAGS.NTLM_REQUEST_TARGET;
+                    Flags &= ~(uint)NTLM_FLAGS.NTLM_RequestTarget;
                 }
 
                 _workstation = workstation; // Let's hope this is not used anywhere (make sense to not be the correct workstation anyway to hide our identity)
@@ -399,14 +399,14 @@ namespace CyviRia.Http.Auth.NTLM
             public void Precompute()
             {
                 // Encoding used for message
-                bool unicode = (Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_UNICODE) != 0;
-                bool keyExch = (Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_KEY_EXCH) != 0;
+                bool unicode = (Flags & (uint)NTLM_FLAGS.NTLM_NegotiateUnicode) != 0;
+                bool keyExch = (Flags & (uint)NTLM_FLAGS.NTLM_NegotiateKeyExchange) != 0;
                 string extEncoding = "OEM";
                 if (unicode)
                 {
                     extEncoding = "Unicode";
                     // Unicode and OEM are exclusive in the outgoing flags.
-                    Flags &= ~(uint)NTLM_FLAGS.NTLM_NEGOTIATE_OEM;
+                    Flags &= ~(uint)NTLM_FLAGS.NTLM_NegotiateOEM;
                 }
 
                 // Encoding fields
@@ -514,7 +514,7 @@ namespace CyviRia.Http.Auth.NTLM
 
                         bw.Write(Flags);
 
-                        if ((Flags & (uint)NTLM_FLAGS.NTLM_NEGOTIATE_VERSION) != 0)
+                        if ((Flags & (uint)NTLM_FLAGS.NTLM_NegotiateVersion) != 0)
                         {
                             bw.Write(VersionNumber);
                         }
