@@ -25,5 +25,21 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                 return true;
             }
         }
+
+        /// <summary>
+        /// Connects <tt>self</tt> to the server its connection info names (host, port and
+        /// authentication come from <tt>configuration</tt> already); the configuration's time-out,
+        /// when set, bounds the connection and each SSH request.
+        /// </summary>
+        /// <param name="self">This SFTP client.</param>
+        /// <param name="configuration">The server configuration the client was built from.</param>
+        public static void Connect(this SftpClient self, IServerConfiguration configuration)
+        {
+            if (configuration.TimeOut > 0)
+            {
+                self.ConnectionInfo.Timeout = System.TimeSpan.FromMilliseconds(configuration.TimeOut);
+            }
+            self.Connect();
+        }
     }
 }

@@ -55,7 +55,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         {
             // The first server that uses BrainWeb or SFTP and is currently connected wins; the
             // order of the container decides which one is used when several match.
-            List<Server> configurations = EntityContainer<Server>.GetEntities(null);
+            var configurations = EntityContainer<Server>.GetEntities(null);
             foreach (Server conf in configurations)
                 if (conf.Protocol == ProtocolType.HttpsEvdanor || conf.Protocol == ProtocolType.SftpEvdanor)
                     if (EvdanorAuthManager.Singleton.GetAuthentificationStatus(conf.Guid) ==
