@@ -45,10 +45,10 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     HttpListenerContext ctx = _listener.GetContext();
                     _task.AddBrainTask("handler").Start(() =>
                     {
-                        _function(ctx.Request, ctx.Response);
-                        // The content type is set after the handler runs. If the handler has
-                        // already written the body, the headers are already sent.
+                        // The content type is set before the handler runs: once it has written
+                        // the body, the headers are sent and can no longer change.
                         ctx.Response.ContentType = "application/json";
+                        _function(ctx.Request, ctx.Response);
                         ctx.Response.Close();
                     }, ThreadPriority.Normal);
                 }
