@@ -20,7 +20,6 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
     /// The interface's view models on real core objects. FilesUploader keeps its proxy in the
     /// process-wide ProxyManager.SingleProxy: the proxy test puts its own there and restores it.
     /// </summary>
-    [Collection("SingleProxy")]
     public class ViewModelTests
     {
         /// <summary>

@@ -17,7 +17,10 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public const int Port = 14288;
+        /// <summary>
+        /// EVDANOR_TEST_PORT lets two checkouts run their tests side by side.
+        /// </summary>
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("EVDANOR_TEST_PORT") ?? "14288");
         public static readonly string Folder = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
         public static readonly string ConfigFile = Path.Combine(Folder, TransferManager.DefaultJsonFile);
 
