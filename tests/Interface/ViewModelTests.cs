@@ -149,6 +149,7 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             var viewModel = new ServerViewModel(configured);
             Assert.Equal(BrainAuthStatus.Configured, viewModel.GetAuthStatus());
             Assert.Equal("alice@acme", viewModel.GetEvdanorServerData());
+            EvdanorAuthManager.Singleton.Delete(configured.Guid);
 
             var fresh = new ServerViewModel(LoadServer("httpsEvdanor", 443));
             Assert.Equal(BrainAuthStatus.NotConfigured, fresh.GetAuthStatus());

@@ -13,7 +13,8 @@ using static Com.Evdanor.Evdanor_transfer.Tests.ServiceFixture;
 
 namespace Com.Evdanor.Evdanor_transfer.Tests
 {
-    public class ControlApiTests : IClassFixture<ServiceFixture>
+    [Collection("Service")]
+    public class ControlApiTests
     {
         [Fact]
         public void StartWritesItsFilesAndListens()

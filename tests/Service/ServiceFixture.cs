@@ -12,6 +12,12 @@ using Com.Evdanor.Evdanor_transfer.Utils;
 namespace Com.Evdanor.Evdanor_transfer.Tests
 {
     /// <summary>
+    /// The service starts once per process (OnStop stops BrainTask.Root): its tests share it.
+    /// </summary>
+    [Xunit.CollectionDefinition("Service")]
+    public class ServiceCollection : Xunit.ICollectionFixture<ServiceFixture> { }
+
+    /// <summary>
     /// The service started through its own OnStart in the tests' program folder, on its own port,
     /// and stopped through OnStop; Call is a control API client as the interface builds one.
     /// </summary>
@@ -37,6 +43,19 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             File.Delete(ConfigFile);
             new ServiceSettings { port = Port }.SaveTo(Path.Combine(Folder, TransferManager.DefaultStaticJsonFile));
             _service.Begin();
+            // The listener starts on its own task: wait until it accepts.
+            for (int tries = 0; tries < 100; tries++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", Port)) { }
+                    break;
+                }
+                catch (SocketException)
+                {
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
         }
 
         public void Dispose()

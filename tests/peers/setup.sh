@@ -20,7 +20,7 @@ sleep 0.5
 /usr/bin/python3 "$top/stubs/evdanor_standin.py" "$state/standin" --ca-only
 cert-sync --quiet "$state/standin/ca.pem" >/dev/null
 rm -rf "$state/standin/received"
-nohup /usr/bin/python3 "$top/stubs/evdanor_standin.py" "$state/standin" --http 18080 --https 18443 --mtls 18444 \
+nohup /usr/bin/python3 "$top/stubs/evdanor_standin.py" "$state/standin" --http 18080 --https 18443 --mtls 18444 --sso 443 \
   >"$state/standin.log" 2>&1 &
 echo $! >"$state/standin.pid"
 

@@ -97,7 +97,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 		/// </summary>
 		private void SendConnectionCommand(string host, int port) {
 			// Send connect command to HTTP proxy
-			var stream = _tcpClient.GetStream();
+			var stream = GetStream();
 
 			// Target as "host:port", e.g. "files.example:443". IPv6 hosts arrive already bracketed
 			// from GetHost.

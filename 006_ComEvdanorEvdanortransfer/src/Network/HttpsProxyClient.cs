@@ -31,7 +31,10 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         protected override Stream GetStream()
         {
             // Wraps the proxy connection in TLS, so everything sent to the proxy is encrypted.
-            return _tcpClient.GetSslStream(null);
+            var stream = new SslStream(_tcpClient.GetStream());
+            stream.AuthenticateAsClient(ProxyHost);
+            _tcpClient.ProxyStream = stream;
+            return stream;
         }
     }
 }

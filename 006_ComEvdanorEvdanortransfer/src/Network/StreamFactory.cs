@@ -46,11 +46,9 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                         (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
 
                         certif = new X509Certificate2(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(self.Guid)))
-                        {
                             // The key must be an RSA CRT key; any other type turns into null
                             // through "as".
-                            PrivateKey = Org.BouncyCastle.Security.DotNetUtilities.ToRSA(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
-                        };
+                            .CopyWithPrivateKey(Org.BouncyCastle.Security.DotNetUtilities.ToRSA(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters));
                     }
                     catch (System.Exception e)
                     {

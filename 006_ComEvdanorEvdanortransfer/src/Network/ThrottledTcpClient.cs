@@ -77,8 +77,15 @@ namespace Com.Evdanor.Evdanor_transfer.Network
             _isConnected = true;
         }
 
+        /// <summary>
+        /// TLS to an HTTPS proxy, set by HttpsProxyClient: the streams handed out after it go through it.
+        /// </summary>
+        internal Stream ProxyStream { get; set; }
+
         public new Stream GetStream()
         {
+            if (ProxyStream != null)
+                return ProxyStream;
             if (_internalNetStream == null)
             {
                 Connect();
@@ -95,9 +102,9 @@ namespace Com.Evdanor.Evdanor_transfer.Network
             {
                 Connect();
                 if(callback != null)
-                    _internalSslStream = new ThrottledSslStream(base.GetStream(), Configuration, callback);
+                    _internalSslStream = new ThrottledSslStream(ProxyStream ?? base.GetStream(), Configuration, callback);
                 else
-                    _internalSslStream = new ThrottledSslStream(base.GetStream(), Configuration);
+                    _internalSslStream = new ThrottledSslStream(ProxyStream ?? base.GetStream(), Configuration);
             }
             _internalSslStream.ReadTimeout = timeOut;
             _internalSslStream.WriteTimeout = timeOut;

@@ -132,9 +132,9 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
 
         public void SetConfigurationStatus(Guid id,BrainAuthStatus status)
         {
-            // Status is only held in memory (persist flag false), so it does not survive a
-            // restart.
-            _cache.Set(id,status,false);
+            // Status is only held in memory, so it does not survive a restart; forced, so each
+            // stage replaces the one before.
+            _cache.Set(id,status,true);
         }
 
         [JsonObject(MemberSerialization.OptIn)]

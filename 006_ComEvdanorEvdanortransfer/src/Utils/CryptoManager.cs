@@ -133,7 +133,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
                 priKey = pair.Private;
             }
             var subject = new X509Name(new List<DerObjectIdentifier> { X509Name.CN, X509Name.OU }, new List<string> { user, productId });
-            var request = new Pkcs10CertificationRequest(new Asn1SignatureFactory("SHA256WITHRSA", priKey), subject, pubKey, null);
+            var request = new Pkcs10CertificationRequest(new Asn1SignatureFactory("SHA256WITHRSA", priKey), subject, pubKey, new DerSet());
             return WritePem(request);
         }
 

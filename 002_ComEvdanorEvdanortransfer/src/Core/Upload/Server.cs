@@ -487,7 +487,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
     {
       // The cache is set before the marker is deleted, so IsSent answers true from the cache even
       // while the delete is in progress.
-      _isSendCache.Set(fileName, true, false);
+      _isSendCache.Set(fileName, true, true);
 
       // Deleting the marker is what makes IsSent true for this server after a restart. The shared
       // state becomes Sent only once every registered server has delivered the file.

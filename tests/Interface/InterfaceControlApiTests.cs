@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
+using Com.Evdanor.Evdanor_transfer.Core.Upload;
+using Com.Evdanor.Evdanor_transfer.Interface;
+using Com.Evdanor.Evdanor_transfer.Network;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Com.Evdanor.Evdanor_transfer.Tests
+{
+    /// <summary>
+    /// The interface's control API client against the running service, which finds its port in
+    /// the configuration.json that the fixture wrote, and the stand-in's servers.
+    /// </summary>
+    [Collection("Service")]
+    public class InterfaceControlApiTests
+    {
+        private static ServerConfigurationCommunication Configuration(string protocol, string address, int port)
+        {
+            var server = JsonConvert.DeserializeObject<Server>($"{{\"GUID\":\"{Guid.NewGuid()}\",\"Protocol\":\"{protocol}\",\"Port\":{port},\"Adr\":\"{address}\"}}");
+            return new ServerConfigurationCommunication(server, ProxyManager.SingleProxy);
+        }
+
+        private static int ClosedPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void TestConfigurationIs200OnlyWhenTheServerTakesTheTestUpload()
+        {
+            string received = Path.Combine(Peers.Received, "uploadtest.trash");
+            File.Delete(received);
+            Assert.Equal(200, BT_Communication.TestConfiguration(Configuration("http", "127.0.0.1", Peers.StandInHttp)).GetStatus());
+            Assert.True(File.Exists(received));
+
+            HttpReader refused = BT_Communication.TestConfiguration(Configuration("http", "127.0.0.1", ClosedPort()));
+            Assert.Equal(500, refused.GetStatus());
+            Assert.NotEmpty(refused.GetBodyStr());
+        }
+
+        [Fact]
+        public void GetCertificateAnswersTheConfirmationUrlOrTheFailure()
+        {
+            HttpReader started = BT_Communication.GetCertificate(Configuration("httpsEvdanor", "localhost", Peers.StandInMutualTls));
+            Assert.Equal(200, started.GetStatus());
+            Assert.StartsWith("https://localhost/", started.GetBodyStr());
+
+            HttpReader failed = BT_Communication.GetCertificate(Configuration("httpsEvdanor", "sso.invalid", 443));
+            Assert.Equal(500, failed.GetStatus());
+            Assert.Contains("SsoAuthentificator", failed.GetBodyStr());
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Com.Evdanor.Evdanor_transfer.Account;
+using Com.Evdanor.Evdanor_transfer.Network;
+using ProtocolType = Com.Evdanor.Evdanor_transfer.Network.ProtocolType;
+using Xunit;
+
+namespace Com.Evdanor.Evdanor_transfer.Tests
+{
+    /// <summary>
+    /// The rules of the proxy connection: which client the credentials pick, which scheme answers
+    /// a proxy's authentication request, and refusals.
+    /// </summary>
+    public class ProxyRuleTests
+    {
+        /// <summary>
+        /// Opens a connection to the stand-in through the proxy and returns the messages of the
+        /// failure and of its inner exceptions.
+        /// </summary>
+        private static string Refusal(ProxyType type, int proxyPort, SecuredCredentials credentials = null, int port = Peers.StandInHttp)
+        {
+            var configuration = ProxyUploadTests.To(ProtocolType.Http, "127.0.0.1", port, type, proxyPort, credentials);
+            Exception failure = Record.Exception(() => configuration.GetTcpClient().Close());
+            Assert.NotNull(failure);
+            var messages = new StringBuilder();
+            for (; failure != null; failure = failure.InnerException)
+                messages.AppendLine(failure.Message);
+            return messages.ToString();
+        }
+
+        /// <summary>
+        /// Without credentials the factory gives the client that does not authenticate, which the
+        /// proxies that the uploads pass with credentials refuse.
+        /// </summary>
+        [Theory]
+        [InlineData(ProxyType.Socks5, Peers.Dante, "requires a username and password")]
+        [InlineData(ProxyType.Http, Peers.Squid, "responded with a 407 code")]
+        public void WithoutCredentialsNoAuthentication(ProxyType type, int proxyPort, string refusal)
+        {
+            Assert.Contains(refusal, Refusal(type, proxyPort));
+        }
+
+        /// <summary>
+        /// squid asks for NTLM first: OverrideAuthToBasic answers with Basic, which squid checks
+        /// against its password file (its NTLM helper takes any password).
+        /// </summary>
+        [Theory]
+        [InlineData(Peers.ProxyPassword, true)]
+        [InlineData("wrong", false)]
+        public void OverrideAuthToBasicAnswersNtlmWithBasic(string password, bool accepted)
+        {
+            var credentials = new SecuredCredentials("", Peers.ProxyUser, password);
+            HttpAuthManager.OverrideAuthToBasic = true;
+            try
+            {
+                if (accepted)
+                    ProxyUploadTests.To(ProtocolType.Http, "127.0.0.1", Peers.StandInHttp, ProxyType.Http, Peers.Squid, credentials).GetTcpClient().Close();
+                else
+                    Assert.Contains("responded with a 407 code", Refusal(ProxyType.Http, Peers.Squid, credentials));
+            }
+            finally
+            {
+                HttpAuthManager.OverrideAuthToBasic = false;
+            }
+        }
+
+        /// <summary>
+        /// A proxy of its own that asks for Digest.
+        /// </summary>
+        [Fact]
+        public void AnUnsupportedSchemeIsRefused()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Task proxy = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                    while (!string.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\n" +
+                        "Proxy-Authenticate: Digest realm=\"evdanor\", nonce=\"1\"\r\nContent-Length: 0\r\n\r\n");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+                listener.Stop();
+            });
+
+            Assert.Contains("unsupported authentication method : DIGEST",
+                Refusal(ProxyType.Http, port, new SecuredCredentials("", Peers.ProxyUser, Peers.ProxyPassword)));
+            Assert.True(proxy.Wait(10000));
+        }
+
+        /// <summary>
+        /// tinyproxy opens tunnels to the stand-in's upload ports only.
+        /// </summary>
+        [Fact]
+        public void AProxyRefusingTheConnect()
+        {
+            Assert.Contains("responded with a 403 code", Refusal(ProxyType.Http, Peers.TinyProxy, port: Peers.StandInMutualTls));
+        }
+    }
+}
