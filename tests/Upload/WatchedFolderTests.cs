@@ -22,6 +22,9 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             return Directory.GetFiles(transfer.Incoming).Select(Path.GetFileName).Where(n => n[0] != '.').OrderBy(n => n).ToArray();
         }
 
+        /// <summary>
+        /// DataLifespan holds in copy mode, where the sources stay.
+        /// </summary>
         [Fact]
         public void OnlyIncludedNotExcludedSmallAndRecentFilesAreCopied()
         {

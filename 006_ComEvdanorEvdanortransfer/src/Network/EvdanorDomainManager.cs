@@ -40,7 +40,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 							LoggerManager.Log.Info("[EvdanorDomainManager] Can not reach (https) host");
 							LoggerManager.Log.Write(Logging.LoggerLevel.MegaTrace, err);
 						}
-						TriedDomain.Set(domain, workingDomain);
+						TriedDomain.Set(domain, workingDomain, true);
 						var value = (workingDomain ? "sucessfull" : "failed");
 						LoggerManager.Log.Info(String.Format("[EvdanorDomainManager] test for domain '{0}' is {1}", domain, value));
 					});
