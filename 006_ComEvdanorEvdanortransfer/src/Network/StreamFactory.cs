@@ -45,10 +45,16 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                         stream = thCli.GetSslStream(
                         (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
 
-                        certif = new X509Certificate2(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(self.Guid)))
-                            // The key must be an RSA CRT key; any other type turns into null
-                            // through "as".
-                            .CopyWithPrivateKey(Org.BouncyCastle.Security.DotNetUtilities.ToRSA(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters));
+                        // The pair goes through PKCS#12: under Mono, CopyWithPrivateKey drops a key
+                        // whose D, DP, DQ or InverseQ has a leading zero byte (a few keys in a hundred).
+                        var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                        store.SetKeyEntry("", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private),
+                            new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(self.Guid)))) });
+                        using (var pfx = new MemoryStream())
+                        {
+                            store.Save(pfx, new char[0], new Org.BouncyCastle.Security.SecureRandom());
+                            certif = new X509Certificate2(pfx.ToArray(), "");
+                        }
                     }
                     catch (System.Exception e)
                     {
