@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading.Tasks;
 using Com.Evdanor.Evdanor_transfer.Core.Upload;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Network.Pac;
@@ -42,6 +45,40 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
                 uploader.Stop();
                 PacParser.SetupPac(null);
                 ProxyManager.SingleProxy = before;
+            }
+        }
+
+        /// <summary>
+        /// Servers looking up their proxy at the same time share the one script engine: each gets
+        /// the answer for its own host. The script's loop keeps lookups inside the engine together;
+        /// tinyproxy takes 20 clients, and each lookup through it leaves its tunnel open.
+        /// </summary>
+        [Fact]
+        public void ParallelLookupsEachGetTheirOwnHostsProxy()
+        {
+            PacParser.PacEcmaScript = @"
+                function FindProxyForURL(url, host) {
+                    for (var i = 0; i < 20000; i++) { }
+                    if (host == 'localhost')
+                        return 'PROXY 127.0.0.1:" + Peers.TinyProxy + @"';
+                    return 'DIRECT';
+                }";
+            try
+            {
+                ProxyUploadTests.Factory();
+                var chosen = new ConcurrentBag<(string Host, ProxyManager Proxy)>();
+                Parallel.For(0, 16, new ParallelOptions { MaxDegreeOfParallelism = 4 }, i =>
+                {
+                    string host = i % 2 == 0 ? "localhost" : "127.0.0.1";
+                    chosen.Add((host, PacParser.GetProxyFromConfig(new SimpleServerConfiguration { Protocol = ProtocolType.Http, UrlHost = host, Port = Peers.StandInHttp })));
+                });
+
+                Assert.All(chosen.Where(c => c.Host == "localhost"), c => Assert.Equal(Peers.TinyProxy, c.Proxy.ProxyPort));
+                Assert.All(chosen.Where(c => c.Host == "127.0.0.1"), c => Assert.Equal("direct", c.Proxy.ProxyHost));
+            }
+            finally
+            {
+                PacParser.PacEcmaScript = null;
             }
         }
 

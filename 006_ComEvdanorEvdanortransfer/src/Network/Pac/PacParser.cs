@@ -50,7 +50,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             get => _pacEcmaScript;            
             set
             {
-                // Only the setter takes this lock. An unchanged script skips the rebuild. A new
+                // The setter and each lookup take this lock. An unchanged script skips the rebuild. A new
                 // script gets a fresh engine, so functions defined by the previous script do not
                 // carry over.
                 lock (Obj)
@@ -305,11 +305,15 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         {
             // Values reach the script as globals rather than being spliced into the script text.
             // The result comes back through setOutput. "PROXY p:8080; DIRECT" splits into "PROXY
-            // p:8080" and " DIRECT", and the leading space is trimmed later.
-            _evalEngine.SetValue("__pacUrl", url).SetValue("__pacHost", host);
-            _evalEngine.Execute("setOutput(FindProxyForURL( __pacUrl , __pacHost ))");
+            // p:8080" and " DIRECT", and the leading space is trimmed later. The engine and its
+            // output are shared by every server, so lookups run one at a time.
+            lock (Obj)
+            {
+                _evalEngine.SetValue("__pacUrl", url).SetValue("__pacHost", host);
+                _evalEngine.Execute("setOutput(FindProxyForURL( __pacUrl , __pacHost ))");
 
-            return _lclOutput.Split(';');
+                return _lclOutput.Split(';');
+            }
         }
 
         /// <summary>
