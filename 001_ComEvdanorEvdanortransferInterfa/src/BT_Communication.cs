@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Security;
 using System.Text;
+using Com.Evdanor.Evdanor_transfer.Account;
 using Com.Evdanor.Evdanor_transfer.Core;
 using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
 using Com.Evdanor.Evdanor_transfer.Network;
@@ -44,14 +45,25 @@ namespace Com.Evdanor.Evdanor_transfer.Interface
 
         /// <summary>
         /// The body is the configuration's JSON in UTF-8, encrypted for the service, and the
-        /// evdanor-transfer header carries the authentication challenge.
+        /// evdanor-transfer header carries the authentication challenge. Passwords go as plain
+        /// ${...}: the service runs as another user, who cannot read them protected for this one.
         /// </summary>
         private static HttpReader Post(string function, ServerConfigurationCommunication configuration)
         {
             string staticJson = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, TransferManager.DefaultStaticJsonFile);
             ServiceSettings settings = FileTools.CheckFile(staticJson) ? ConfigurationManager.LoadFrom<ServiceSettings>(staticJson) : new ServiceSettings();
 
-            byte[] body = CryptoManager.EncryptWithPublic(Encoding.UTF8.GetBytes(ConfigurationManager.Serialize(configuration)));
+            string json;
+            try
+            {
+                SecuredCredentials.OutputSecured = false;
+                json = ConfigurationManager.Serialize(configuration);
+            }
+            finally
+            {
+                SecuredCredentials.OutputSecured = true;
+            }
+            byte[] body = CryptoManager.EncryptWithPublic(Encoding.UTF8.GetBytes(json));
             using (var client = new TcpClient("127.0.0.1", settings.port))
             {
                 return new HttpRequest(HttpType.Post, $"http://127.0.0.1:{settings.port}{function}")

@@ -2,10 +2,15 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Com.Evdanor.Evdanor_transfer.Account;
+using Com.Evdanor.Evdanor_transfer.Core;
 using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
 using Com.Evdanor.Evdanor_transfer.Core.Upload;
 using Com.Evdanor.Evdanor_transfer.Interface;
 using Com.Evdanor.Evdanor_transfer.Network;
+using Com.Evdanor.Evdanor_transfer.Utils;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -44,6 +49,41 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             HttpReader refused = BT_Communication.TestConfiguration(Configuration("http", "127.0.0.1", ClosedPort()));
             Assert.Equal(500, refused.GetStatus());
             Assert.NotEmpty(refused.GetBodyStr());
+        }
+
+        /// <summary>
+        /// The service runs as another user than the interface, so the server's password goes in
+        /// the encrypted body as plain ${...}, not protected for the interface's user. The body is
+        /// caught on a port of the test's own, set for the call in configuration.json.
+        /// </summary>
+        [Fact]
+        public void TheBodySentCarriesThePasswordAsPlainText()
+        {
+            string settingsFile = Path.Combine(ServiceFixture.Folder, TransferManager.DefaultStaticJsonFile);
+            int port = ClosedPort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new ServiceSettings { port = port }.SaveTo(settingsFile);
+            try
+            {
+                ServerConfigurationCommunication configuration = Configuration("sftp", "127.0.0.1", Peers.Sftp);
+                configuration.Server.Credentials = new SecuredCredentials("", Peers.SftpUser, Peers.SftpPassword);
+                Task<HttpReader> sent = Task.Run(() => BT_Communication.TestConfiguration(configuration));
+                HttpListenerContext context = listener.GetContext();
+                var body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                context.Response.Close();
+                sent.Wait();
+
+                string json = Encoding.UTF8.GetString(CryptoManager.DecryptWithPrivate(body.ToArray()));
+                Assert.Contains("\"${" + Peers.SftpPassword + "}\"", json);
+            }
+            finally
+            {
+                new ServiceSettings { port = ServiceFixture.Port }.SaveTo(settingsFile);
+                listener.Stop();
+            }
         }
 
         [Fact]
