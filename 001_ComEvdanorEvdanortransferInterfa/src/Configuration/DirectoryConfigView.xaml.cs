@@ -74,7 +74,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             set
             {
                 // Checking the box drops any per-server choice. Unchecking starts from an empty
-                // list, so earlier selections are not restored.
+                // list, so earlier selections are not restored: the server list is built anew.
                 if (value)
                 {
                     Self.ServerIdList = null;
@@ -83,6 +83,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 {
                     Self.ServerIdList = new System.Collections.Generic.List<Guid>();
                 }
+                _servers.Clear();
                 // Notify the bound controls so the checkbox and the server list re-read their
                 // state.
                 this.FirePropertyChanged("Select");

@@ -150,10 +150,15 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 
         /// <summary>
         /// Runs either on the UI thread or from a polling task with runningTask set. In the polling
-        /// case the update goes through the dispatcher, because it touches UI elements.
+        /// case the whole update goes through the dispatcher, because it touches UI elements.
         /// </summary>
         public void UpdateViewDetails(BrainTask runningTask = null)
         {
+            if (runningTask != null && !ExpandedContent.Dispatcher.CheckAccess())
+            {
+                ExpandedContent.Dispatcher.Invoke(() => UpdateViewDetails(runningTask));
+                return;
+            }
 	        // These two protocols take their layout from the auth status. All others use a fixed
 	        // layout, and only PATH shows the directory row.
 	        if (_viewModel.Protocol == ProtocolType.HttpsEvdanor ||
@@ -169,6 +174,8 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 TestButton.Height = GridLength.Auto;
                 PortSetting.Height = GridLength.Auto;
                 EvdanorSetup.Height = new GridLength(0);
+                EvdanorSettingUp.Height = new GridLength(0);
+                EvdanorServerNameSize.Height = new GridLength(0);
             }
         }
 

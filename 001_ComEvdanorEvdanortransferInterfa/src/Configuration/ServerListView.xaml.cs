@@ -100,6 +100,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             }
             _transferManager.FileUploader.ServerList.Remove(server);
             MyStack.Children.Remove(origin as ServerConfigView);
+            (origin as ServerConfigView).Close();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
