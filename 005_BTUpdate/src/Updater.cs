@@ -235,8 +235,15 @@ namespace BT_Update
 			catch (Exception ex)
 			{
 				// The service is stopped again before the settings are restored, so the restored
-				// files are not overwritten by a running service.
-				Stop();
+				// files are not overwritten by a running service; a failing stop still restores.
+				try
+				{
+					Stop();
+				}
+				catch (Exception stopError)
+				{
+					_logger.WriteLine("Error : " + stopError.Message);
+				}
 				_logger.WriteLine("Update is marked as failed !");
 				_logger.WriteLine("Error : " + ex.Message);
 				RestoreJson("latest");

@@ -48,5 +48,15 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Updater.ChangeState("error");
             Assert.Equal("{\"Status\":\"error\"}", File.ReadAllText(state));
         }
+
+        [Fact]
+        public void AFailedStopStillRestoresAndRecordsTheError()
+        {
+            // Without a service manager here, the update's stop fails, and so does the one before the restore.
+            string state = Path.Combine(_bt, "update_content.json");
+            File.WriteAllText(state, "{\"Status\":\"updating\"}");
+            Assert.ThrowsAny<Exception>(() => Updater.Execute());
+            Assert.Equal("{\"Status\":\"error\"}", File.ReadAllText(state));
+        }
     }
 }
