@@ -77,7 +77,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 catch (Exception e)
                 {
                     LoggerManager.Log.Error(new Exception($"Could not load the transferManager from the json file '{configFile}'.", e));
-                    return;
+                    throw;
                 }
 
                 LoggerManager.Log.Info("As asked, we are starting the service !");
@@ -85,6 +85,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             catch (Exception e)
             {
                 LoggerManager.Log.Fatal(new Exception("Can not access the config directory !", e));
+                throw;
             }
 
             try
@@ -190,7 +191,11 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                 LoggerManager.Log.Error(e);
                 EvdanorTransfer.MainAppLauncher.Stop();
                 EvdanorTransfer.MainAppLauncher = ConfigurationManager.LoadFrom<TransferManager>(configFile, false);
+                // As at start, a file without a secret runs with the default one.
+                if (SecureStringEnhancer.IsEmpty(EvdanorTransfer.MainAppLauncher.serviceSecret.SecurePassword))
+                    SecureStringEnhancer.FromString(EvdanorTransfer.MainAppLauncher.serviceSecret.SecurePassword, TransferManager.DefaultPassword);
                 EvdanorTransfer.MainAppLauncher.Start();
+                throw;
             }
         }
 

@@ -75,8 +75,11 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.Equal(LoggerLevel.Debug, EvdanorTransfer.MainAppLauncher.LogLevel);
             Assert.Equal("Debug", (string)JObject.Parse(File.ReadAllText(ConfigFile))["LogLevel"], ignoreCase: true);
 
+            // The file as a first start writes it, without the secret.
+            running.Remove("ServiceSecret");
+            File.WriteAllText(ConfigFile, running.ToString());
             TransferManager before = EvdanorTransfer.MainAppLauncher;
-            Call(HttpType.Post, "/configuration", "{ broken", TransferManager.DefaultPassword);
+            Assert.Equal(500, Call(HttpType.Post, "/configuration", "{ broken", TransferManager.DefaultPassword).GetStatus());
             Assert.NotSame(before, EvdanorTransfer.MainAppLauncher);
             Assert.Equal(LoggerLevel.Debug, EvdanorTransfer.MainAppLauncher.LogLevel);
             Assert.Equal(200, Call(HttpType.Get, "/servers", password: TransferManager.DefaultPassword).GetStatus());
