@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Com.Evdanor.Evdanor_transfer.Utils;
@@ -34,6 +35,32 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             cleared.Set(2, 2);
             cleared.Set(3, 3);
             Assert.Equal(new[] { 3 }, cleared.Get().ToArray());
+
+            // A cache built with a file clears the dictionary it loaded.
+            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var loaded = new Cache<int, int>(file, max: 2);
+            loaded.Set(1, 1);
+            loaded.Set(2, 2);
+            loaded.Set(3, 3);
+            Assert.Equal(new[] { 3 }, loaded.Get().ToArray());
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PairsAndValuesAreTakenWhenAsked()
+        {
+            var cache = new Cache<string, int>();
+            cache.Set("a", 1);
+            cache.Set("b", 2);
+            IEnumerable<int> byKeys = cache.Get(new[] { "a", "b" });
+            foreach (var pair in cache.GetPairs())
+                cache.Remove(pair.Key);
+            Assert.Equal(new[] { 1, 2 }, byKeys.ToArray());
+
+            cache.Set("c", 3);
+            foreach (var value in cache.Get())
+                cache.Set("d" + value, value);
+            Assert.Equal(2, cache.Count());
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         {
             _maxEntries = max;
             if (flushFunc == null)
-                flushFunc = _dico.Clear;
+                flushFunc = () => _dico.Clear();
             _flush = flushFunc;
             _file = defaultPath;
             _protection = defaultProtection;
@@ -125,8 +125,8 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         public IEnumerable<KeyValuePair<TKey, TContent>> GetPairs()
         {
             var result = new Dictionary<TKey, TContent>();
-            // Returns the live dictionary, not a copy, so callers enumerate it outside the lock.
-            SafeLock(() => { result = _dico; });
+            // Returns a copy taken under the lock, so callers can enumerate it while others write.
+            SafeLock(() => { result = new Dictionary<TKey, TContent>(_dico); });
             return result;
         }
 
@@ -140,7 +140,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         public IEnumerable<TContent> Get()
         {
             IEnumerable<TContent> results = null;
-            SafeLock(() => { results = _dico.Values; });
+            SafeLock(() => { results = _dico.Values.ToArray(); });
             return results;
         }
 
@@ -149,9 +149,8 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
             if (keys == null)
                 return new TContent[] {};
             IEnumerable<TContent> output = null;
-            // The query is deferred, so it runs after the lock is released, when the caller
-            // enumerates the result.
-            SafeLock(() => { output = keys.Where(key => _isInCache(key)).Select(key => Get(key)); });
+            // The query runs under the lock, so the caller gets the values as they were then.
+            SafeLock(() => { output = keys.Where(key => _isInCache(key)).Select(key => Get(key)).ToArray(); });
 
             return output;
         }
