@@ -21,8 +21,9 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         /// </param>
         public static void MoveFile(string from, string to, bool force = false)
         {
-            // With force, an existing destination is made writable and deleted before the move.
-            if (File.Exists(to))
+            // With force, an existing destination is made writable and deleted before the move, but
+            // only when there is a source to take its place.
+            if (File.Exists(to) && (!force || File.Exists(from)))
             {
                 if (force)
                 {
@@ -33,8 +34,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
                 else
                     throw new IOException("Output file " + to + " already exist, and the movement is not forced !");
             }
-            // A missing source is silently ignored. After a forced call, the destination may then
-            // be gone.
+            // A missing source is silently ignored, and the destination is kept.
             if(File.Exists(from))
                 File.Move(from, to);
         }
@@ -131,7 +131,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         /// <param name="dir">Directory to create path, including sub-directories</param>
         public static void MakeDirectory(string dir)
         {
-            if(!Directory.Exists(dir))
+            if(dir != "" && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
         }
 

@@ -34,7 +34,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
             using (var zipFile = ZipFile.Open(zip, ZipArchiveMode.Update))
             {
                 foreach (var v in files)
-                    zipFile.CreateEntryFromFile(v.FullName, v.Name, level).LastWriteTime = v.LastAccessTimeUtc;
+                    zipFile.CreateEntryFromFile(v.FullName, v.Name, level).LastWriteTime = v.LastWriteTimeUtc;
             }
         }
 
