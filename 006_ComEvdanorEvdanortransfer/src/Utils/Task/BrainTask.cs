@@ -69,8 +69,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
         /// </summary>
         private BrainTask(string name)
         {
-            _taskCount++;
-            _taskId = _taskCount;
+            _taskId = Interlocked.Increment(ref _taskCount);
             _name = name;
             _parent = null;
             _selfStopEvent = new ManualResetEvent(false);
@@ -158,8 +157,11 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
                     $"Task {this} raising stop event !");
                 _execOnStop?.Invoke();
 
-                // Snapshot, because other threads can change _childs while this runs.
-                foreach (var f in _childs.ToArray())
+                // Snapshot under the lock, because other threads can change _childs while this runs.
+                BrainTask[] childs;
+                lock (this)
+                    childs = _childs.ToArray();
+                foreach (var f in childs)
                 {
                     f?.Stop();
                 }
@@ -175,15 +177,16 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
         }
 
         /// <summary>
-        /// The watcher runs as a child task. It stops this task after WaitEnd returns, whether or
-        /// not the task ended by then.
+        /// The watcher runs as a child task. It stops this task once the delay is over, or at once
+        /// when this task or the watcher is stopped, whether or not the task ended by then.
         /// </summary>
         public void SetTimeout(int msTimeout)
         {
-            AddBrainTask("Braintask TimeOut").Start(
+            var watcher = AddBrainTask("Braintask TimeOut");
+            watcher.Start(
                 () =>
                     {
-                        WaitEnd(TimeSpan.FromMilliseconds(msTimeout));
+                        watcher.WaitStop(msTimeout);
                         Stop();
                     });
         }
@@ -281,6 +284,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 
                         OnEnd();
                     });
+            _ended = false;
             _selfThread = new Thread(wrap)
                               {
                                   Name = _name,
@@ -302,7 +306,10 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
             }
 
             var result = true;
-            foreach (var bt in _childs.ToArray())
+            BrainTask[] childs;
+            lock (this)
+                childs = _childs.ToArray();
+            foreach (var bt in childs)
             {
                 result &= bt.WaitEnd(timeOut, shouldKill, isSilent);
             }
@@ -408,7 +415,8 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
         public List<ITreeNode<BrainTask>> GetChilds()
         {
             // Returns a copy. Changing it does not change the tree.
-            return _childs.Cast<ITreeNode<BrainTask>>().ToList();
+            lock (this)
+                return _childs.Cast<ITreeNode<BrainTask>>().ToList();
         }
 
         public ITreeNode<BrainTask> GetParent()

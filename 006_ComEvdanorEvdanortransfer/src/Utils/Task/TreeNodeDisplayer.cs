@@ -147,7 +147,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 			//Space after the last child
 			if (DecalageFinal > 0 & last)
 			{
-				target.Append (' ', DecalageFinal - GetWidth (self) / 2 + 1);
+				target.Append (' ', Math.Max (0, DecalageFinal - GetWidth (self) / 2 + 1));
 			}
 
 			//Add lines and arrow if necessary
