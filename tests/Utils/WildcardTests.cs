@@ -18,5 +18,14 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
         {
             Assert.Equal(match, WildcardFiles.CheckWildcard(pattern, name));
         }
+
+        [Theory]
+        [InlineData("*.example.com|localhost", "www.example.com", true)]
+        [InlineData("*.example.com|localhost", "www.example.com.au", false)]
+        [InlineData("*.example.com|localhost", "notlocalhost", false)]
+        public void ShExpAnchorsEveryAlternative(string pattern, string name, bool match)
+        {
+            Assert.Equal(match, WildcardShExp.CheckWildcard(pattern, name));
+        }
     }
 }

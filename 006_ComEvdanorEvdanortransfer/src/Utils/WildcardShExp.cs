@@ -45,9 +45,8 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         {                
             foreach (var keyVal in _convertMap)
                 pattern = pattern.Replace(keyVal.Key, keyVal.Value);
-            // Unlike WildcardFiles, there is no group. A pattern with "|" only anchors its first
-            // and last alternatives.
-            return ("^" + pattern + "$");
+            // As in WildcardFiles, the group makes the anchors hold for every "|" alternative.
+            return ("^(" + pattern + ")$");
         }
 
         #endregion
