@@ -122,6 +122,23 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.Equal(16, authenticate.mic.Length);
             // The MIC field sits before the payload, which then starts at 88.
             Assert.Equal(88u, BitConverter.ToUInt32(message, 32));
+
+            // A server MsvAvFlags pair (account constrained) gives flags 3: the MIC is added too.
+            byte[] constrained = Hex(ChallengeV2.Substring(0, ChallengeV2.Length - 8) + "07000800 0000000000000000 06000400 01000000 00000000");
+            constrained[40] = constrained[42] = 0x38;
+            var withFlags = new NtlmMessages.AuthenticateMessage("User", "Password", "Domain", "COMPUTER", Challenge(constrained), 3);
+            withFlags.AddMic(negotiate);
+            Assert.Equal(16, withFlags.mic?.Length);
+        }
+
+        [Fact]
+        public void LmKeySealKeyIsReducedEvenWith128()
+        {
+            // MS-NLMP 3.4.5.3 SEALKEY without extended session security: 56 bits, else 40 bits.
+            byte[] key = Hex("55555555555555555555555555555555");
+            uint lmKey = (uint)(NTLM_FLAGS.NTLM_NegotiateLanManagerKey | NTLM_FLAGS.NTLM_Negotiate128);
+            Assert.Equal(Hex("55555555555555a0"), ComputeKeys.GetSealKey(lmKey | (uint)NTLM_FLAGS.NTLM_Negotiate56, key, ComputeKeys.CLIENT_SEALING));
+            Assert.Equal(Hex("5555555555e538b0"), ComputeKeys.GetSealKey(lmKey, key, ComputeKeys.CLIENT_SEALING));
         }
     }
 }

@@ -139,12 +139,8 @@ namespace CyviRia.Http.Auth.NTLM
         /// <returns></returns>
         private static byte[] GetSealKeyNtlm1(uint negotiateFlags, byte[] exportedSessionKey)
         {
-            // 128 is checked before 56, so when both are set the full key is kept.
-            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate128) != 0)
-            {
-                return exportedSessionKey;
-            }
-            else if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate56) != 0)
+            // The LM key is never used in full: 128 does not count here, only 56 or else 40 bits.
+            if ((negotiateFlags & (uint)NTLM_FLAGS.NTLM_Negotiate56) != 0)
             {
                 // 56-bit: 7 key bytes plus 0xA0 gives an 8-byte key.
                 return exportedSessionKey.Take(7).Concat(new byte[] { 0xa0 }).ToArray();

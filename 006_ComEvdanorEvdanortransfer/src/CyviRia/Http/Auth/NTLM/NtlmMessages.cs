@@ -98,11 +98,10 @@ namespace CyviRia.Http.Auth.NTLM
                 _workstation = workstation.ToUpper();
 
                 Flags = flags;
-                // Both branches set the same flag, so OEM_DOMAIN_SUPPLIED is always set whatever
-                // the domain value.
+                // OEM_DOMAIN_SUPPLIED is set only when a domain is carried.
                 if (String.IsNullOrEmpty(domain))
                 {
-                    Flags |= (uint)NTLM_FLAGS.NTLM_NegotiateOemDomainSupplied;
+                    Flags &= ~(uint)NTLM_FLAGS.NTLM_NegotiateOemDomainSupplied;
                 }
                 else
                 {
@@ -370,10 +369,10 @@ namespace CyviRia.Http.Auth.NTLM
             /// <param name="negotiateMessage">Ref to the negotiate message sent</param>
             public void AddMic(NegotiateMessage negotiateMessage)
             {
-                // A MIC is added only when the AvMap MsvAvFlags value is exactly MIC_PROVIDED; any
-                // other combination of bits skips it.
+                // A MIC is added only when the AvMap MsvAvFlags value has the MIC_PROVIDED bit,
+                // whatever other bits it has.
                 var flagbytes = _challengeMessage.AvMap?.Get(TargetInfo.MSV_AV_FLAGS);
-                if (flagbytes == null || BitConverter.ToUInt32(flagbytes, 0) != TargetInfo.MIC_PROVIDED)
+                if (flagbytes == null || (BitConverter.ToUInt32(flagbytes, 0) & TargetInfo.MIC_PROVIDED) == 0)
                 {
                     return;
                 }
