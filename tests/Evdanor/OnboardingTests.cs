@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Com.Evdanor.Evdanor_transfer.Core;
 using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Service;
 using Com.Evdanor.Evdanor_transfer.SSO;
 using Com.Evdanor.Evdanor_transfer.Utils;
+using Com.Evdanor.Evdanor_transfer.Utils.Task;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto;
@@ -68,6 +70,17 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
 
             BT_Communication.ComTask.GetChilds().Select(child => child.GetValue()).Last(task => task.Name == "SSO csr manager").Stop();
             StandInProduct.WaitFor(() => Data(server).ServerAuthStatus == BrainAuthStatus.NotConfigured, 10);
+        }
+
+        [Fact]
+        public void APollStoppedAfterAnUnconfirmedReplyFails()
+        {
+            var sso = new SsoAuthentificator("localhost");
+            sso.FirstRequest();
+            BrainTask task = BrainTask.Root.AddBrainTask("Stopped onboarding test");
+            // The first poll goes out after 2.5 s and is answered 202; the stop comes in the next wait.
+            using (new Timer(state => task.Stop(), null, 4000, Timeout.Infinite))
+                Assert.Throws<Exception>(() => sso.WaitForCompletion(task));
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
 
         public BrainAuthStatus GetAuthentificationStatus(Guid id)
         {
-            // Status starts as INIT for registered ids and NOT_CONFIGURED otherwise, and is
+            // Status starts as Configured for registered ids and NotConfigured otherwise, and is
             // computed once per id.
             if(!_cache.IsInCache(id))
             {

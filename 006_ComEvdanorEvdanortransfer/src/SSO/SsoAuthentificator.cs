@@ -187,8 +187,9 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
                     throw new Exception("[SSO FAILED] : onboarding timed out ! (hey you had 30 minutes !)");
                 }
             }
-            // Reached only when status is 200 or the task was stopped before any reply came in.
-            if (reply == null) { throw new Exception("[SSO FAILED] : no response body !"); }
+            // Reached when status is 200 or the task was stopped during a wait; a stop leaves no
+            // reply or one that is not 200.
+            if (reply == null || status != 200) { throw new Exception("[SSO FAILED] : no response body !"); }
             return reply.GetBodyStr();
         }
 
