@@ -131,14 +131,15 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
 
         public void SetMaxLogFileNumber(int maxLogFileNumber)
         {
-            // Neither this nor SetMaxLogFileSize rebuilds the logger, so the new value only
-            // applies at the next ChangeLogger.
+            // This and SetMaxLogFileSize rebuild the logger, so the new value applies at once.
             _maxLogFileNumber = maxLogFileNumber;
+            ChangeLogger();
         }
 
         public void SetMaxLogFileSize(int maxLogFileSize)
         {
             _maxLogFileSize = maxLogFileSize;
+            ChangeLogger();
         }
 
         public void Error(Exception except)
