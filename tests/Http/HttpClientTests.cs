@@ -136,6 +136,31 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.Equal(2, server.Item2.Result.Count);
         }
 
+        /// <summary>
+        /// A body of 3 MB written at once on a connection throttled to 30 MB/s goes in one chunk
+        /// followed by a pause of 100 ms.
+        /// </summary>
+        [Theory]
+        [InlineData("http://127.0.0.1", Peers.StandInHttp)]
+        [InlineData("https://localhost", Peers.StandInHttps)]
+        public void AThrottledWriteOfMoreThan2MB(string server, int port)
+        {
+            string url = server + ":" + port + "/";
+            IServerConfiguration configuration = HttpTools.GetConfiguration(url, true);
+            configuration.Bandwith = 30000000;
+            string name = "throttled-" + Guid.NewGuid().ToString("N") + ".bin";
+            byte[] content = Enumerable.Range(0, 3000000).Select(i => (byte)(i * 7)).ToArray();
+
+            HttpResponse reply;
+            using (Stream stream = configuration.GetStream())
+            {
+                reply = new HttpRequest(HttpType.Post, url).AddHeader("File-Name", name).SetBody(content).GetResponse(stream);
+            }
+
+            Assert.Equal(200, reply.GetStatus());
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(Peers.Received, name)));
+        }
+
         [Theory]
         [InlineData("secret", 200)]
         [InlineData("wrong", 401)]

@@ -114,8 +114,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     // Pauses in proportion to the bytes just sent. Example: 10000 bytes at 100000
                     // o/s waits 1000*10000/100000 = 100 ms. Each chunk takes its own share of a
                     // second, so the average rate tends toward Bandwith.
-                    int t = 1000 * i;
-                    _configuration.Task.Wait(t / Bandwith);
+                    long t = 1000L * i;
+                    _configuration.Task.Wait((int)(t / Bandwith));
                 }
                 else
                 {

@@ -94,8 +94,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                 {
                     // Waits i/Bandwith seconds per chunk: 5000 bytes at 50000 o/s waits 100 ms.
                     // When unthrottled, only a 1 ms pause separates chunks.
-                    int t = 1000 * i;
-                    _configuration.Task.Wait(t / Bandwith);
+                    long t = 1000L * i;
+                    _configuration.Task.Wait((int)(t / Bandwith));
                 }
                 else
                 {
