@@ -161,6 +161,15 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(Peers.Received, name)));
         }
 
+        /// <summary>
+        /// An authentication header without parameters, such as NTLM's or Negotiate's first.
+        /// </summary>
+        [Fact]
+        public void AnAuthenticationHeaderWithoutParameters()
+        {
+            Assert.Equal("Negotiate", HttpTools.ParseAuthenticationHeader("Negotiate").Get("value"));
+        }
+
         [Theory]
         [InlineData("secret", 200)]
         [InlineData("wrong", 401)]

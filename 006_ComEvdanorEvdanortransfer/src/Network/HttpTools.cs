@@ -154,7 +154,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 			ret.Set("raw", headerValue);
 			if (!headerValue.Contains("=")) {
 				ret.Set("value", headerValue);
-				return null;
+				return ret;
 			}
 
 			var fullAuthenticateStr = headerValue;
