@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Com.Evdanor.Evdanor_transfer.Account;
 using Com.Evdanor.Evdanor_transfer.Network;
@@ -95,6 +96,80 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.Contains("unsupported authentication method : DIGEST",
                 Refusal(ProxyType.Http, port, new SecuredCredentials("", Peers.ProxyUser, Peers.ProxyPassword)));
             Assert.True(proxy.Wait(10000));
+        }
+
+        /// <summary>
+        /// A SOCKS5 proxy of its own that asks for the login and answers only the one given. With
+        /// inPieces each of its replies comes in two packets; once connected it sends "ready"
+        /// through the tunnel.
+        /// </summary>
+        [Theory]
+        [InlineData(Peers.ProxyUser, Peers.ProxyPassword, true)]
+        [InlineData("usér", "pässwörd", false)]
+        public void Socks5LoginAndRepliesAsTheProxySendsThem(string user, string password, bool inPieces)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Task<string> proxy = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    listener.Stop();
+                    client.NoDelay = true;
+                    client.ReceiveTimeout = 10000;
+                    NetworkStream stream = client.GetStream();
+                    Func<int, byte[]> read = count =>
+                    {
+                        var bytes = new byte[count];
+                        for (int done = 0; done < count;)
+                        {
+                            int n = stream.Read(bytes, done, count - done);
+                            if (n == 0)
+                                throw new EndOfStreamException();
+                            done += n;
+                        }
+                        return bytes;
+                    };
+                    Action<byte[]> reply = bytes =>
+                    {
+                        int first = inPieces ? 1 : bytes.Length;
+                        stream.Write(bytes, 0, first);
+                        if (first < bytes.Length)
+                        {
+                            Thread.Sleep(300);
+                            stream.Write(bytes, first, bytes.Length - first);
+                        }
+                    };
+
+                    read(4);
+                    reply(new byte[] { 5, 2 });
+                    read(1);
+                    string login = Encoding.UTF8.GetString(read(read(1)[0]));
+                    login += "/" + Encoding.UTF8.GetString(read(read(1)[0]));
+                    reply(new byte[] { 1, (byte)(login == user + "/" + password ? 0 : 1) });
+                    read(10);
+                    reply(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 80 });
+                    stream.Write(Encoding.ASCII.GetBytes("ready"), 0, 5);
+                    return login;
+                }
+            });
+
+            var configuration = ProxyUploadTests.To(ProtocolType.Http, "127.0.0.1", 80, ProxyType.Socks5, port, new SecuredCredentials("", user, password));
+            Exception failure = Record.Exception(() =>
+            {
+                using (ThrottledTcpClient client = configuration.GetTcpClient())
+                {
+                    var tunnelled = new byte[5];
+                    for (int done = 0; done < 5;)
+                        done += client.GetStream().Read(tunnelled, done, 5 - done);
+                    Assert.Equal("ready", Encoding.ASCII.GetString(tunnelled));
+                }
+            });
+
+            Assert.True(proxy.Wait(20000));
+            Assert.Equal(user + "/" + password, proxy.Result);
+            Assert.Null(failure);
         }
 
         /// <summary>
