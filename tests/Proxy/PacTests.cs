@@ -1,10 +1,13 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Com.Evdanor.Evdanor_transfer.Core.Upload;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Network.Pac;
 using Com.Evdanor.Evdanor_transfer.Utils.Task;
+using ProtocolType = Com.Evdanor.Evdanor_transfer.Network.ProtocolType;
 using Xunit;
 
 namespace Com.Evdanor.Evdanor_transfer.Tests
@@ -83,6 +86,31 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
         }
 
         /// <summary>
+        /// A result that ends with ';' after its only proxy, which does not answer: the lookup
+        /// falls back to a direct connection.
+        /// </summary>
+        [Fact]
+        public void AResultEndingWithASemicolon()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            PacParser.PacEcmaScript = "function FindProxyForURL(url, host) { return 'PROXY 127.0.0.1:" + port + ";'; }";
+            try
+            {
+                ProxyUploadTests.Factory();
+                ProxyManager chosen = PacParser.GetProxyFromConfig(new SimpleServerConfiguration { Protocol = ProtocolType.Http, UrlHost = "127.0.0.1", Port = Peers.StandInHttp });
+
+                Assert.Equal(ProxyType.None, chosen.ProxyType);
+            }
+            finally
+            {
+                PacParser.PacEcmaScript = null;
+            }
+        }
+
+        /// <summary>
         /// Every helper the script engine is given, called from a script; the script answers DIRECT
         /// only when each gave what was expected, and throws naming the first that did not.
         /// </summary>
@@ -110,6 +138,8 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
                     check('convert_addr', convert_addr('127.0.0.1'), 2130706433);
                     check('dnsResolve', dnsResolve('localhost'), '127.0.0.1');
                     check('isResolvable', isResolvable('localhost'), true);
+                    // A name that does not resolve (a label over 63 characters: no lookup leaves the machine).
+                    check('dnsResolve', dnsResolve('" + new string('u', 64) + @".invalid'), '');
                     return 'DIRECT';
                 }";
             try

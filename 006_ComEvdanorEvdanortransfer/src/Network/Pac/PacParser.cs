@@ -138,9 +138,17 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         /// <returns>A string containing comma seperated non IPV6 addresses. Returns an empty string if no addresses are resolved.</returns>
         public static string DnsResolve(string host)
         {
-            // IPv6 results are dropped and IPv4 results are joined with commas. GetHostEntry
-            // throws for an unresolvable name, whereas IsResolvable turns that into false.
-            var rec = System.Net.Dns.GetHostEntry(host);
+            // IPv6 results are dropped and IPv4 results are joined with commas. An unresolvable
+            // name gives an empty string, as IsResolvable gives false for it.
+            IPHostEntry rec;
+            try
+            {
+                rec = System.Net.Dns.GetHostEntry(host);
+            }
+            catch (SocketException)
+            {
+                return "";
+            }
             string output = "";
             foreach(var addr in rec.AddressList)
             {
@@ -179,7 +187,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             string hostToTest = host;
             if (hostType == UriHostNameType.Dns)
             {
-                hostToTest = DnsResolve(host);
+                hostToTest = DnsResolve(host).Split(',')[0];
             }
 
             string[] hostParts = hostToTest.Split('.');
@@ -341,6 +349,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             foreach (string s in configList)
             {
                 var possibleProxy = s.TrimStart(searchWhiteSpace);
+                if (possibleProxy.Length == 0)
+                    continue; // the empty entry after a closing ';'
 
                 // An entry starting with DIRECT gets the placeholder host "direct" on port 9999.
                 // Otherwise "SOCKS5 h:1080" gives keyword SOCKS5, host h and port 1080. Without a
