@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Com.Evdanor.Evdanor_transfer.Core;
 using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
@@ -7,6 +9,7 @@ using Com.Evdanor.Evdanor_transfer.Logging;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Service;
 using Com.Evdanor.Evdanor_transfer.Utils;
+using Com.Evdanor.Evdanor_transfer.Utils.Task;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Com.Evdanor.Evdanor_transfer.Tests.ServiceFixture;
@@ -83,6 +86,73 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             Assert.NotSame(before, EvdanorTransfer.MainAppLauncher);
             Assert.Equal(LoggerLevel.Debug, EvdanorTransfer.MainAppLauncher.LogLevel);
             Assert.Equal(200, Call(HttpType.Get, "/servers", password: TransferManager.DefaultPassword).GetStatus());
+        }
+
+        /// <summary>
+        /// The server the control API runs on, on a port of its own; returns once it accepts.
+        /// </summary>
+        private static HttpSimpleServer SimpleServer(BrainTask task, HttpSimpleServer.HttpCallable answer, out int port)
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var server = new HttpSimpleServer(task, answer, $"http://127.0.0.1:{port}/");
+            for (int tries = 0; tries < 100; tries++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port)) { }
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            return server;
+        }
+
+        /// <summary>
+        /// A handler that sets its status and then throws: the response still ends.
+        /// </summary>
+        [Fact]
+        public void SimpleServerEndsTheResponseOfAHandlerThatThrows()
+        {
+            BrainTask task = BrainTask.Root.AddBrainTask("SimpleServerTest");
+            SimpleServer(task, (request, response) =>
+            {
+                response.StatusCode = 503;
+                throw new InvalidOperationException("handler failed");
+            }, out int port);
+            try
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    HttpResponse reply = new HttpRequest(HttpType.Get, $"http://127.0.0.1:{port}/").GetResponse(client.GetStream(), null, false, TimeSpan.FromSeconds(10));
+                    Assert.Equal(503, reply.GetStatus());
+                }
+            }
+            finally
+            {
+                task.Stop();
+            }
+        }
+
+        [Fact]
+        public void SimpleServerStopEndsItsTask()
+        {
+            BrainTask task = BrainTask.Root.AddBrainTask("SimpleServerTest");
+            HttpSimpleServer server = SimpleServer(task, (request, response) => { }, out int port);
+            try
+            {
+                server.Stop();
+                Assert.True(SpinWait.SpinUntil(() => !task.IsRunning(), 10000));
+            }
+            finally
+            {
+                task.Stop();
+            }
         }
 
         [Fact]

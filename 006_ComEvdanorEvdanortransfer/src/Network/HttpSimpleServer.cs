@@ -36,20 +36,26 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         {
             _listener.Start();
 
-            while (!_task.IsStop())
+            while (!_task.IsStop() && _listener.IsListening)
             {
                 try
                 {
-                    // Blocks until a request arrives. After Stop aborts the listener, this throws;
-                    // the exception is logged and the loop checks IsStop again.
+                    // Blocks until a request arrives. After Stop, this throws; the exception is
+                    // logged and the loop ends, as the listener no longer listens.
                     HttpListenerContext ctx = _listener.GetContext();
                     _task.AddBrainTask("handler").Start(() =>
                     {
                         // The content type is set before the handler runs: once it has written
                         // the body, the headers are sent and can no longer change.
                         ctx.Response.ContentType = "application/json";
-                        _function(ctx.Request, ctx.Response);
-                        ctx.Response.Close();
+                        try
+                        {
+                            _function(ctx.Request, ctx.Response);
+                        }
+                        finally
+                        {
+                            ctx.Response.Close();
+                        }
                     }, ThreadPriority.Normal);
                 }
                 catch(Exception e)
@@ -62,8 +68,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network
 
         public void Stop()
         {
-            // Abort wakes up the blocked GetContext. Without a task stop as well, the loop keeps
-            // catching exceptions.
+            // Stop ends listening and wakes up a blocked GetContext, so the loop ends.
+            _listener.Stop();
             _listener.Abort();
         }
     }
