@@ -12,8 +12,9 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 			if (configuration.Port <= 0 || configuration.Port > 65535)
 				throw new ArgumentOutOfRangeException("UrlHost", "port must be greater than zero and less than 65535");
 
+			ThrottledTcpClient ret = null;
 			try {
-				var ret = ThrottledTcpClient.GetTcpClient();
+				ret = ThrottledTcpClient.GetTcpClient();
 				// The proxy connect timeout is a fixed 10 s.
 				ret.Connect(proxyConf.ProxyHost, proxyConf.ProxyPort, 10000);
 				// Set before the handshake because HttpProxyClient's error messages read it.
@@ -21,6 +22,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 				proxyConf.SendConnectionCmd(ret, HttpTools.GetHost(configuration.UrlHost), configuration.Port);
 				return ret;
 			} catch (Exception err) {
+				ret?.Close();
 				throw new ProxyException(String.Format("Connection to host {0} on port {1} failed.\nUsing proxy type {2} {3}:{4}",
 					configuration.UrlHost,
 					configuration.Port,

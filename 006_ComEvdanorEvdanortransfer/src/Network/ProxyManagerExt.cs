@@ -17,7 +17,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 		}
 
 		public static ThrottledTcpClient GetTcpClient(this IServerConfiguration self, int connectionTimeout) {
-			ThrottledTcpClient ret;
+			ThrottledTcpClient ret = null;
 			// Any failure, from the proxy or the connect, is wrapped in a plain Exception.
 			try {
 				ret = self.Proxy.GetProxyManager().Connect(self);
@@ -28,6 +28,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 					ret.Connect(null, -1, 10000);
 				}
 			} catch (System.Exception ex) {
+				ret?.Close();
 				throw new System.Exception("Failed getting a valid connection, see inner exception for more details", ex);
 			}
 			return ret;
