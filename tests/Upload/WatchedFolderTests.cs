@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Com.Evdanor.Evdanor_transfer.Logging;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Xunit;
 
@@ -77,6 +78,27 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
                 Transfer.WaitFor(() => Taken(transfer).Length == 2);
                 Assert.Equal(new[] { "moved_" + Transfer.Stamp + ".txt", "readonly_" + Transfer.Stamp + ".txt" }, Taken(transfer));
                 Assert.Equal(new[] { "readonly.txt" }, Directory.GetFiles(transfer.Watched).Select(Path.GetFileName));
+            }
+        }
+
+        /// <summary>
+        /// The host name is taken by a folder in the incoming folder, so the first copy fails; the
+        /// moved source keeps its name and is taken once the folder is gone.
+        /// </summary>
+        [Fact]
+        public void AMovedSourceWhoseCopyFailedIsTakenOnALaterScan()
+        {
+            using (var transfer = NewTransfer())
+            {
+                string blocking = Path.Combine(transfer.Incoming, "blocked_" + Transfer.Stamp + ".txt");
+                Directory.CreateDirectory(blocking);
+                transfer.Drop("blocked.txt", "blocked", Transfer.Written);
+                transfer.Start();
+
+                Transfer.WaitFor(() => LoggerManager.Log.MessageCache().Any(m => m.Contains(blocking)));
+                Directory.Delete(blocking);
+                Transfer.WaitFor(() => Taken(transfer).Length == 1);
+                Assert.Empty(Directory.GetFiles(transfer.Watched));
             }
         }
 

@@ -695,6 +695,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             }
 
             bool copy = this.IsCopy;
+            string sourcePath = file.FullName;
             // Moving needs write access to the source, so a read-only file is copied and left in
             // place instead.
             if (!copy && file.IsReadOnly) // File.Move requires write access on the file !
@@ -730,18 +731,28 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             // The data is written under a dot-prefixed temporary name in OutputDir and given its
             // final name only once the copy is complete. Readers of the output folder therefore
             // never see a partial file under the final name.
-            file.CopyTo(tmp, true);
+            try
+            {
+                file.CopyTo(tmp, true);
 
-            // We rename the file (quick operation since in the same drive)
-            string outNamePath = Path.Combine(OutputDir, outputName);
-            FileTools.RenameFile(tmp, outNamePath, true);
-            File.SetAttributes(outNamePath, FileAttributes.Normal);
-            // The output file's write time becomes the moment of transfer; ConvertToBtFiles
-            // reports this time alongside the source time.
-            File.SetLastWriteTimeUtc(outNamePath, DateTime.UtcNow);
+                // We rename the file (quick operation since in the same drive)
+                string outNamePath = Path.Combine(OutputDir, outputName);
+                FileTools.RenameFile(tmp, outNamePath, true);
+                File.SetAttributes(outNamePath, FileAttributes.Normal);
+                // The output file's write time becomes the moment of transfer; ConvertToBtFiles
+                // reports this time alongside the source time.
+                File.SetLastWriteTimeUtc(outNamePath, DateTime.UtcNow);
 
-            // We say this file can be sent to the target server if any.
-            Server.AddFileToServer(outputName, file.Length, _serverList);
+                // We say this file can be sent to the target server if any.
+                Server.AddFileToServer(outputName, file.Length, _serverList);
+            }
+            catch (Exception)
+            {
+                // A moved source gets its name back, so the next scan takes it again.
+                if (!copy)
+                    file.MoveTo(sourcePath);
+                throw;
+            }
 
             // The source is deleted only after the copy, rename and queueing have all succeeded.
             if (!copy)
