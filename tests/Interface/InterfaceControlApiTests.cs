@@ -12,6 +12,7 @@ using Com.Evdanor.Evdanor_transfer.Interface;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Utils;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Com.Evdanor.Evdanor_transfer.Tests
@@ -53,11 +54,12 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
 
         /// <summary>
         /// The service runs as another user than the interface, so the server's password goes in
-        /// the encrypted body as plain ${...}, not protected for the interface's user. The body is
-        /// caught on a port of the test's own, set for the call in configuration.json.
+        /// the encrypted body as plain ${...}, not protected for the interface's user; the proxy
+        /// chosen for the test goes with it. The body is caught on a port of the test's own, set for
+        /// the call in configuration.json.
         /// </summary>
         [Fact]
-        public void TheBodySentCarriesThePasswordAsPlainText()
+        public void TheBodySentCarriesThePasswordAsPlainTextAndTheChosenProxy()
         {
             string settingsFile = Path.Combine(ServiceFixture.Folder, TransferManager.DefaultStaticJsonFile);
             int port = ClosedPort();
@@ -69,6 +71,7 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
             {
                 ServerConfigurationCommunication configuration = Configuration("sftp", "127.0.0.1", Peers.Sftp);
                 configuration.Server.Credentials = new SecuredCredentials("", Peers.SftpUser, Peers.SftpPassword);
+                configuration.Proxy = new ProxyManager("localhost", Peers.SocatRedirect, ProxyType.Redirect);
                 Task<HttpReader> sent = Task.Run(() => BT_Communication.TestConfiguration(configuration));
                 HttpListenerContext context = listener.GetContext();
                 var body = new MemoryStream();
@@ -78,6 +81,7 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
 
                 string json = Encoding.UTF8.GetString(CryptoManager.DecryptWithPrivate(body.ToArray()));
                 Assert.Contains("\"${" + Peers.SftpPassword + "}\"", json);
+                Assert.Equal(Peers.SocatRedirect, (int)JObject.Parse(json)["Proxy"]["ProxyPort"]);
             }
             finally
             {

@@ -18,7 +18,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
         {
             get
             {
-                return ProxyManager.SingleProxy;
+                return _internal.GetProxyManager();
             }
             set
             {
