@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Com.Evdanor.Evdanor_transfer.Core;
+using Com.Evdanor.Evdanor_transfer.Core.InterProcess;
 using Com.Evdanor.Evdanor_transfer.Network;
 using Com.Evdanor.Evdanor_transfer.Utils;
 using Newtonsoft.Json.Linq;
@@ -50,6 +51,19 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
                 {
                     Call(HttpType.Post, "/configuration", before, TransferManager.DefaultPassword);
                 }
+            }
+        }
+
+        /// <summary>
+        /// As while a posted configuration replaces the running one: its servers have not started yet.
+        /// </summary>
+        [Fact]
+        public void ServersAreReportedBeforeTheyStart()
+        {
+            using (var transfer = new Transfer(ProtocolType.Http, "127.0.0.1", Peers.StandInHttp))
+            {
+                var manager = ConfigurationManager.Deserialize<TransferManager>(transfer.Config.ToString());
+                Assert.Empty(CommunicationClass.GetServerStatus(manager).Single().AwaitingList);
             }
         }
 

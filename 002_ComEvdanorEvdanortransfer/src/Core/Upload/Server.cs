@@ -297,8 +297,8 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
 		private DateTime _nextQueueUpdate;
 
 		private System.Collections.Generic.List<FileData> _queuedFileList;
-		private System.Collections.Generic.List<FileData> _smallFileQueue;
-		private System.Collections.Generic.List<FileData> _bigFileQueue;
+		private System.Collections.Generic.List<FileData> _smallFileQueue = new System.Collections.Generic.List<FileData>();
+		private System.Collections.Generic.List<FileData> _bigFileQueue = new System.Collections.Generic.List<FileData>();
 		private BrainTask _task;
 
     public System.Collections.Generic.List<string> FilesList
@@ -308,14 +308,18 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         var filelist = new System.Collections.Generic.List<string>();
         
         // The files waiting in both queues, followed by those currently handed to either sender.
-        foreach (FileData fileData in this._smallFileQueue)
+        // Run changes the queues under the same lock.
+        lock (_lockInput)
         {
-          filelist.Add(fileData.Name);
-        }
+          foreach (FileData fileData in this._smallFileQueue)
+          {
+            filelist.Add(fileData.Name);
+          }
         
-        foreach (FileData fileData in _bigFileQueue)
-        {
-          filelist.Add(fileData.Name);
+          foreach (FileData fileData in _bigFileQueue)
+          {
+            filelist.Add(fileData.Name);
+          }
         }
 
         if (_smallFilesSender.Inputs != null)
@@ -628,6 +632,8 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
 
       while (!self.WaitStop(250))
       {
+        // FilesList reads the queues from other threads under the same lock.
+        lock (_lockInput)
 				try
 				{
 	        UpdateQueues();
