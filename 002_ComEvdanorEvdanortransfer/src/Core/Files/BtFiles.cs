@@ -1,6 +1,7 @@
 namespace Com.Evdanor.Evdanor_transfer.Core.Files
 {
     using System;
+    using System.Globalization;
 
     using Newtonsoft.Json;
 
@@ -113,10 +114,10 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Files
             this._Filename = filename;
             // Stored as text in DateFormat; for example 5 March 2024 at 14:07:09 becomes
             // "2024/03/05_14:07:09".
-            this._Date = time.ToString(DateFormat);
+            this._Date = time.ToString(DateFormat, CultureInfo.InvariantCulture);
             // When the receive date equals the trial date exactly, it is taken as not yet received
             // and stored as an empty string rather than a repeated date.
-            this._Received = time.Equals(recv) ? "" : recv.ToString(DateFormat);
+            this._Received = time.Equals(recv) ? "" : recv.ToString(DateFormat, CultureInfo.InvariantCulture);
         }
     }
 }
