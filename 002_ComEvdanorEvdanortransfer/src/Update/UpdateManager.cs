@@ -89,10 +89,8 @@ namespace Com.Evdanor.Evdanor_transfer.Update
                 // files are looked up in a sibling "download" folder.
                 client.ChangeDirectory("../download");
                 FileTools.CheckFile(signature);
-                Stream os = File.Create(signature);
-
-                client.DownloadFile("EvdanorTransfer_Setup.sig", os);
-                os.Close();
+                using (Stream os = File.Create(signature))
+                    client.DownloadFile("EvdanorTransfer_Setup.sig", os);
                 res = File.ReadAllText(signature);
                 // The temporary signature file is deleted right after reading, so it does not
                 // remain in the install folder.
@@ -144,18 +142,16 @@ namespace Com.Evdanor.Evdanor_transfer.Update
                 client.ChangeDirectory("../download");
 
                 FileTools.CheckFile(path);
-                Stream os = File.Create(path);
-                client.DownloadFile("EvdanorTransfer_Setup.sig", os);
-                os.Close();
+                using (Stream os = File.Create(path))
+                    client.DownloadFile("EvdanorTransfer_Setup.sig", os);
 
                 // The same path first holds the signature, and is then overwritten by the
                 // installer below. The order matters because the signature text must be read
                 // before the second File.Create truncates the file.
                 string signature = File.ReadAllText(path);
 
-                os = File.Create(path);
-                client.DownloadFile("EvdanorTransfer_Setup.msi", os);
-                os.Close();
+                using (Stream os = File.Create(path))
+                    client.DownloadFile("EvdanorTransfer_Setup.msi", os);
 
                 return signature;
             }
