@@ -106,19 +106,20 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
             var client = GetSftpClient();
             client.ChangeDirectory("/upload");
 
-            var reader = new System.IO.StreamReader(filename);
-
-
-
-            if (client.Exists(transferingName))
+            using (var reader = new System.IO.StreamReader(filename))
             {
-                client.DeleteFile(transferingName);
+
+
+
+                if (client.Exists(transferingName))
+                {
+                    client.DeleteFile(transferingName);
+                }
+
+
+
+                client.UploadFile(reader.BaseStream, transferingName);
             }
-
-
-
-            client.UploadFile(reader.BaseStream, transferingName);
-            reader.Dispose();
 
             if (client.Exists(file.Name))
             {

@@ -73,15 +73,15 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
             string transferingName = transferingPrefix + file.Name;
 
             var client = GetClient();
-            var reader = new System.IO.StreamReader(filename);
-
-            if (client.Exists(transferingName))
+            using (var reader = new System.IO.StreamReader(filename))
             {
-                client.DeleteFile(transferingName);
-            }
+                if (client.Exists(transferingName))
+                {
+                    client.DeleteFile(transferingName);
+                }
 
-            client.UploadFile(reader.BaseStream, transferingName);
-            reader.Dispose();
+                client.UploadFile(reader.BaseStream, transferingName);
+            }
 
             if (client.Exists(file.Name))
             {
