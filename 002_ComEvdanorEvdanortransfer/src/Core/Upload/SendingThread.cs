@@ -325,6 +325,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                     LoggerManager.Log.Trace(x);
                     // The uploader is rebuilt after every failure so the next attempt uses a fresh
                     // connection.
+                    uploader.Dispose();
                     uploader = UploaderManager.Factory.MakeUploader(this);
                     ServerConfig.LastError = DateTime.UtcNow;
                     ++nb_upload_failure;
@@ -390,9 +391,8 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                         else
                         {
                             filesToSend.AddRange(List);
-                            // fileCount is set once from List when the batch is built and is not
-                            // lowered when a failed zip halves filesToSend, so the uploader may
-                            // receive a count larger than the number of files in the zip.
+                            // fileCount is set from List when the batch is built and lowered
+                            // with filesToSend when a failed zip halves it.
                             fileCount = List.Count;
                             outputPath = Path.Combine(ServerDirectory, ZipDirectory,
                                                       Path.GetFileNameWithoutExtension(filesToSend[0].Name) +
@@ -438,6 +438,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                             // then 50, and never below 1. The next pass sees a non-empty
                             // filesToSend and retries the zip with the smaller set.
                             filesToSend = filesToSend.GetRange(0, nbToKeep);
+                            fileCount = nbToKeep;
                             continue;
                         }
                     }
