@@ -29,8 +29,8 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         {
             foreach (var child in MyStack.Children)
             {
-                var smth = child as DirectoryConfigView;
-                smth?.Close();
+                var view = child as DirectoryConfigView;
+                view?.Close();
             }
             MyStack.Children.Clear();
         }

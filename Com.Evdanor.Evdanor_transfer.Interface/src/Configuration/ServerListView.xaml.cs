@@ -30,8 +30,8 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         {
             foreach (var child in MyStack.Children)
             {
-                var smth = child as ServerConfigView;
-                smth?.Close();
+                var view = child as ServerConfigView;
+                view?.Close();
             }
             MyStack.Children.Clear();
         }
