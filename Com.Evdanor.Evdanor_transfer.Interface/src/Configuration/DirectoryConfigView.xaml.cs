@@ -243,12 +243,12 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 
         private void PasswordInput_OnPasswordChanged(object sender, RoutedEventArgs e)
         {
-            var newPassword = sender as PasswordBox;
+            var passwordBox = sender as PasswordBox;
             // Only typed input is copied; the assignment in PasswordInit happens without focus and
             // is ignored.
-            if (newPassword.IsKeyboardFocusWithin)
+            if (passwordBox.IsKeyboardFocusWithin)
             {
-                Self.Credentials.SecurePassword = newPassword.SecurePassword;
+                Self.Credentials.SecurePassword = passwordBox.SecurePassword;
             }
         }
 

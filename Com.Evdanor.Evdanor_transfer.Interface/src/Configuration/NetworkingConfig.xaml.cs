@@ -127,12 +127,12 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 		/// </summary>
 		private void PasswordInput_OnPasswordChanged(object sender, RoutedEventArgs e)
 		{
-			var newPassword = sender as PasswordBox;
+			var passwordBox = sender as PasswordBox;
 			// Only typed input is copied; the assignment in PasswordInit happens without focus and
 			// is ignored.
-			if (newPassword.IsKeyboardFocusWithin)
+			if (passwordBox.IsKeyboardFocusWithin)
 			{
-				this._viewModel.ProxyPass = newPassword.SecurePassword;
+				this._viewModel.ProxyPass = passwordBox.SecurePassword;
 			}
 		}
 

@@ -187,12 +187,12 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         
         private void PasswordInput_OnPasswordChanged(object sender, RoutedEventArgs e)
         {
-            var password = sender as PasswordBox;
+            var passwordBox = sender as PasswordBox;
 
             // Only typing by the user writes back. Setting Password in PasswordInit also raises
             // PasswordChanged, but without keyboard focus that change is ignored.
-            if (password.IsKeyboardFocusWithin)
-                _viewModel.Credentials.SecurePassword = password.SecurePassword;
+            if (passwordBox.IsKeyboardFocusWithin)
+                _viewModel.Credentials.SecurePassword = passwordBox.SecurePassword;
         }
 
 
