@@ -150,13 +150,13 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         /// <summary>
         ///     Constructor
         /// </summary>
-        /// <param name="config">
-        ///     Config is the main window
+        /// <param name="directoryList">
+        ///     The directory list that holds this view
         /// </param>
         /// <param name="self">
         ///     Self represent the Self part of the directory
         /// </param>
-        public DirectoryConfigView(DirectoryListView config, DirectoryHandler self)
+        public DirectoryConfigView(DirectoryListView directoryList, DirectoryHandler self)
         {
             InitializeComponent();
             // These three controls bind to properties of this view; everything else binds to the
@@ -170,7 +170,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 
             // The list must be set before Servers is read, since building the collection uses its
             // servers.
-            this._directoryList = config;
+            this._directoryList = directoryList;
             // The XAML starts the content row at Auto, so this first call collapses the panel and
             // shows the up sign.
             Switch();
