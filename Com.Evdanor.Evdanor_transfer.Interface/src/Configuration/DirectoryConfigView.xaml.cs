@@ -45,9 +45,9 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         private DirectoryListView _directoryList;
 
         /// <summary>
-        ///     Self - Contain the reference to the Directory handler
+        ///     Directory - Contain the reference to the Directory handler
         /// </summary>
-        public readonly DirectoryHandler Self;
+        public readonly DirectoryHandler Directory;
 
         #region toutes les méthodes pour la partie recursif get set
 
@@ -61,7 +61,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             // the handler.
             get
             {
-                if (Self.ServerIdList == null)
+                if (Directory.ServerIdList == null)
                 {
                     FileListSize.Height = (GridLength) GridConv.ConvertFromString("0");
                 }
@@ -69,7 +69,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 {
                     FileListSize.Height = (GridLength) GridConv.ConvertFromString("Auto");
                 }
-                return Self.ServerIdList == null;
+                return Directory.ServerIdList == null;
             }
             set
             {
@@ -77,11 +77,11 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 // list, so earlier selections are not restored: the server list is built anew.
                 if (value)
                 {
-                    Self.ServerIdList = null;
+                    Directory.ServerIdList = null;
                 }
                 else
                 {
-                    Self.ServerIdList = new System.Collections.Generic.List<Guid>();
+                    Directory.ServerIdList = new System.Collections.Generic.List<Guid>();
                 }
                 _servers.Clear();
                 // Notify the bound controls so the checkbox and the server list re-read their
@@ -103,7 +103,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 // servers.
                 if (!_servers.Any())
                 {
-                    SelectedServerModels.Build(ref this._servers, _directoryList.Servers, Self.ServerIdList);
+                    SelectedServerModels.Build(ref this._servers, _directoryList.Servers, Directory.ServerIdList);
                 }
                 return this._servers;
             }
@@ -120,11 +120,11 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             var model = (sender as CheckBox).DataContext as SelectedServerModels;
             if (model.IsSelected)
             {
-                Self.ServerIdList.Add(model.Id);
+                Directory.ServerIdList.Add(model.Id);
             }
             else
             {
-                Self.ServerIdList.Remove(model.Id);
+                Directory.ServerIdList.Remove(model.Id);
             }
         }
 
@@ -133,12 +133,12 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         /// </summary>
         public bool IsRecursiv
         {
-            get { return Self.IsRecursiv; }
+            get { return Directory.IsRecursiv; }
             set
             {
                 // The "Keep local path name" row is shown only for recursive folders; 35 matches
                 // the height of the other rows.
-                Self.IsRecursiv = value;
+                Directory.IsRecursiv = value;
                 SubIncluded.Height = new GridLength(value ? 35 : 0);
             }
         }
@@ -153,10 +153,10 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         /// <param name="directoryList">
         ///     The directory list that holds this view
         /// </param>
-        /// <param name="self">
-        ///     Self represent the Self part of the directory
+        /// <param name="directory">
+        ///     The directory handler this view edits
         /// </param>
-        public DirectoryConfigView(DirectoryListView directoryList, DirectoryHandler self)
+        public DirectoryConfigView(DirectoryListView directoryList, DirectoryHandler directory)
         {
             InitializeComponent();
             // These three controls bind to properties of this view; everything else binds to the
@@ -165,8 +165,8 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             this.FileList.DataContext = this;
             this.SubfolderBut.DataContext = this;
 
-            this.Self = self;
-            this.DataContext = self;
+            this.Directory = directory;
+            this.DataContext = directory;
 
             // The list must be set before Servers is read, since building the collection uses its
             // servers.
@@ -205,7 +205,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             {
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    Self.Source = dialog.SelectedPath;
+                    Directory.Source = dialog.SelectedPath;
                 }
             }
         }
@@ -248,13 +248,13 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
             // is ignored.
             if (passwordBox.IsKeyboardFocusWithin)
             {
-                Self.Credentials.SecurePassword = passwordBox.SecurePassword;
+                Directory.Credentials.SecurePassword = passwordBox.SecurePassword;
             }
         }
 
         private void PasswordInit()
         {
-            PasswordInput.Password = Self.Credentials.SecurePassword.ToUnsecureString();
+            PasswordInput.Password = Directory.Credentials.SecurePassword.ToUnsecureString();
         }
 
         private void Remove(object sender, RoutedEventArgs e)

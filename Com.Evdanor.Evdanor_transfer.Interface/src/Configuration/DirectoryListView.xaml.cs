@@ -46,7 +46,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
         public void RemoveDirectory(object origin)
         {
             var view = origin as DirectoryConfigView;
-            _transferManager.FileDownloader.DirList.Remove(view.Self);
+            _transferManager.FileDownloader.DirList.Remove(view.Directory);
             view.Close();
             MyStack.Children.Remove(view);
         }
