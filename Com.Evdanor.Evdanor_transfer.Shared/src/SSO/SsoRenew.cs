@@ -24,7 +24,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
         /// <summary>
         /// Both paths are appended to the host, so UrlHost must be a bare host with no scheme.
         /// </summary>
-        private const string Loggin = "/sso-server/ws/session/openWithCert";
+        private const string Login = "/sso-server/ws/session/openWithCert";
         private const string Renew = "/sso-server/api/v2/user/{userId}/cert/sign";
 
         /// <summary>
@@ -43,13 +43,13 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
         /// Login into SSO via our existing certificate
         /// </summary>
         /// <returns></returns>
-        public string loginCertificate()
+        public string LoginCertificate()
         {
             // The connection comes from the configuration, so it is made with the certificate that
             // is about to be replaced. The login has to happen while that certificate is still
             // valid.
             Stream stream = _serverConfiguration.GetStream();
-            HttpReader reply = new HttpRequest(HttpType.Post, "https://" + _serverConfiguration.UrlHost + Loggin)
+            HttpReader reply = new HttpRequest(HttpType.Post, "https://" + _serverConfiguration.UrlHost + Login)
                 .GetResponse(stream, BrainTask.Root.AddBrainTask("Certificate-Renewer - Login"));
 
             // The body is JSON; RenewCertificate reads user.uuid and token from it.
@@ -64,19 +64,18 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
         /// </summary>
         public void RenewCertificate()
         {
-            Guid guid = _guid;
             //1. Get the old certifica
             //2. Prepare its CSR and contact the SSO
-            AsymmetricCipherKeyPair subKey = EvdanorAuthManager.Singleton.GetKey(guid);
-            SsoJson productInfo = EvdanorAuthManager.Singleton.GetProductInfo(guid);
-            JObject aCall = JObject.Parse(loginCertificate());
+            AsymmetricCipherKeyPair keyPair = EvdanorAuthManager.Singleton.GetKey(_guid);
+            SsoJson productInfo = EvdanorAuthManager.Singleton.GetProductInfo(_guid);
+            JObject login = JObject.Parse(LoginCertificate());
             // A missing "user" or "token" field makes these lines throw a NullReferenceException.
-            string user = aCall["user"]["uuid"].Value<string>();
-            string token = aCall["token"].Value<string>();
+            string user = login["user"]["uuid"].Value<string>();
+            string token = login["token"].Value<string>();
 
             LoggerManager.Log.Trace("[SSO-RENEW] Login done, trying to do the actual certificate renewal");
             Stream stream = _serverConfiguration.GetStream();
-            byte[] body = System.Text.Encoding.UTF8.GetBytes(CryptoManager.GeneratePkcs10CertificationRequestUserAndProduct(user, productInfo.ProductId, subKey.Public, subKey.Private));
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(CryptoManager.GeneratePkcs10CertificationRequestUserAndProduct(user, productInfo.ProductId, keyPair.Public, keyPair.Private));
             // The session token from the login goes in the IPLSSOTOKEN cookie, and {userId} is
             // replaced by the uuid that came back from the login.
             HttpReader reply = new HttpRequest(HttpType.Post, ("https://" + _domain + Renew).Replace("{userId}",user)).AddHeader("Cookie", "IPLSSOTOKEN=" + token)
@@ -87,7 +86,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
             string certif = reply.GetBodyStr();
 
             //3. Store the certificate (override, no save of the previous one !) --won't keep the old keys
-            EvdanorAuthManager.Singleton.SetCert(guid, certif);
+            EvdanorAuthManager.Singleton.SetCert(_guid, certif);
         }
 
         /// <summary>
