@@ -100,10 +100,10 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
             return _data.Get(id)?.CertInfo;
         }
 
-        public void Add(Guid id, SsoJson productId, string cert,AsymmetricCipherKeyPair key)
+        public void Add(Guid id, SsoJson productInfo, string cert,AsymmetricCipherKeyPair key)
         {
             // Add overwrites any existing entry for the id.
-            _data.Set(id, new EvdanorAuthJson { Certificate = cert, CertInfo = productId,Keys = key },true);
+            _data.Set(id, new EvdanorAuthJson { Certificate = cert, CertInfo = productInfo,Keys = key },true);
             if (_shouldSaveAndLoad)
             {
                 _data.Save();
@@ -141,7 +141,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
         private class EvdanorAuthJson
         {
             [JsonProperty("Pub_Key")]
-            private string Pubinternal
+            private string PublicKeyPem
             {
                 get
                 {
@@ -158,7 +158,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
             }
 
             [JsonProperty("Priv_Key")]
-            private string Privinternal
+            private string PrivateKeyPem
             {
                 get
                 {
