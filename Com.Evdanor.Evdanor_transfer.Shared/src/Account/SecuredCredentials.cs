@@ -74,10 +74,9 @@ namespace Com.Evdanor.Evdanor_transfer.Account
 			{
 				// A value of the form "${...}" is plain text: the first two characters and the
 				// final one are stripped, so "${abc}" gives "abc".
-				var toUse = value;
-				if( toUse[0] == '$' && toUse[1] == '{' )
+				if( value[0] == '$' && value[1] == '{' )
 				{
-					SetPassword (toUse.Substring (2, toUse.Length - 3));
+					SetPassword (value.Substring (2, value.Length - 3));
 					return;
 				}
 
