@@ -25,7 +25,7 @@ namespace Com.Evdanor.Evdanor_transfer.Tests
 
         private static byte[] Hex(string hexa)
         {
-            return HashTool.fromHexa(hexa);
+            return HashTool.FromHexa(hexa);
         }
 
         private static NtlmMessages.ChallengeMessage Challenge(byte[] message)

@@ -12,7 +12,7 @@ namespace CyviRia.Security.Crypto
         /// <summary>
         /// Reads hexadecimal text such as "06 01 B1 1D"; whitespace is ignored
         /// </summary>
-        public static byte[] fromHexa(string hexa)
+        public static byte[] FromHexa(string hexa)
         {
             string digits = string.Concat(hexa.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
             var output = new byte[digits.Length / 2];

@@ -58,7 +58,7 @@ namespace CyviRia.Http.Auth.NTLM
         /// <summary>
         /// Windows version number advertised to the server
         /// </summary>
-        public byte[] VersionNumber = HashTool.fromHexa("06 01 B1 1D 00 00 00 0F");
+        public byte[] VersionNumber = HashTool.FromHexa("06 01 B1 1D 00 00 00 0F");
 
         /// <summary>
         /// Raw message sent over the wire
