@@ -18,33 +18,33 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
         /// With no task this just sleeps and returns false. Otherwise it returns WaitStop's result,
         /// with the TimeSpan truncated to whole milliseconds.
         /// </summary>
-        public static bool Wait(this BrainTask x, TimeSpan y)
+        public static bool Wait(this BrainTask task, TimeSpan delay)
         {
             var ret = false;
-            if (x == null)
+            if (task == null)
             {
-                Thread.Sleep(y);
+                Thread.Sleep(delay);
             }
             else
             {
-                ret = x.WaitStop((int)y.TotalMilliseconds);
+                ret = task.WaitStop((int)delay.TotalMilliseconds);
             }
 
             return ret;
         }
 
-        public static bool Wait(this BrainTask x, int y)
+        public static bool Wait(this BrainTask task, int delay)
         {
             bool ret = false;
             // Only positive durations sleep, so zero or negative values return at once instead of
             // reaching Thread.Sleep.
-            if (x == null)
+            if (task == null)
             {
-                if (y > 0) Thread.Sleep(y);
+                if (delay > 0) Thread.Sleep(delay);
             }
             else
             {
-                ret = x.WaitStop(y);
+                ret = task.WaitStop(delay);
             }
 
             return ret;
@@ -53,14 +53,14 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
         /// <summary>
         /// A null task never asks to close or update.
         /// </summary>
-        public static bool ShouldClose(this BrainTask x)
+        public static bool ShouldClose(this BrainTask task)
         {
-            return x != null && x.IsStop();
+            return task != null && task.IsStop();
         }
 
-        public static bool ShouldUpdate(this BrainTask x)
+        public static bool ShouldUpdate(this BrainTask task)
         {
-            return x != null && x.IsUpdate();
+            return task != null && task.IsUpdate();
         }
     }
 }
