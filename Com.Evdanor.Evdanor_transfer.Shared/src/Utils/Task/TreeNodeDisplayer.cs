@@ -59,19 +59,19 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 			prefNew.Append ("   │");
 
 			int i = 0;
-			foreach (var pu in self.GetChilds ())
+			foreach (var child in self.GetChilds ())
 			{
 				i++;
 				// Children before the last one pass on a prefix ending in '│' to keep the vertical
 				// rule running. The last child gets spaces instead.
 				if (i != self.GetChilds ().Count)
-					InternalPrintVert (pu, build, prefNew);
+					InternalPrintVert (child, build, prefNew);
 				else
 				{
 					prefNew = new StringBuilder (pref.ToString ());
 					prefNew.Append ("   ");
 
-					InternalPrintVert (pu, build, prefNew);
+					InternalPrintVert (child, build, prefNew);
 				}
 			}
 		}
@@ -83,9 +83,9 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 			InternalPrint (self, preList);
 			var sb = new StringBuilder ();
 			sb.Append ("\r\n");
-			foreach (var pu in preList)
+			foreach (var row in preList)
 			{
-				sb.Append (pu);
+				sb.Append (row);
 				sb.Append ("\r\n");
 			}
 			LoggerManager.Log.Info (sb.ToString ());
@@ -102,11 +102,11 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 		{
 			// Makes sure all three rows of this level exist before writing into them. Example:
 			// level 1 needs rows 0 to 5.
-			while (list.Count <= lvl * 3 + Line - 1)
+			while (list.Count <= lvl * Line + Line - 1)
 			{
 				list.Add (new StringBuilder ());
 			}
-			StringBuilder target = list[lvl * 3];
+			StringBuilder target = list[lvl * Line];
 
 			int DecalageFinal = 0;
 			if (lvl > 0)
@@ -153,12 +153,12 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 			//Add lines and arrow if necessary
 			if (self.GetChilds ().Count > 0)
 			{
-				target = list[lvl * 3 + 1];
+				target = list[lvl * Line + 1];
 				target.Append (' ', GetDisplayWidth (self) / 2);
 				target.Append ('|');
 				target.Append (' ', (GetDisplayWidth (self) - 1) / 2);
 
-				target = list[lvl * 3 + 2];
+				target = list[lvl * Line + 2];
 				target.Append (' ', GetFirstChildPos (self));
 				target.Append ('-', GetChildsDelta (self));
 				target.Append (' ', GetFirstChildPos (self));
@@ -166,10 +166,10 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 
 			//Process childs
 			int cpt = 0;
-			foreach (var pu in self.GetChilds ())
+			foreach (var child in self.GetChilds ())
 			{
 				cpt++;
-				InternalPrint (pu, list, lvl + 1, cpt == 1, cpt == self.GetChilds ().Count);
+				InternalPrint (child, list, lvl + 1, cpt == 1, cpt == self.GetChilds ().Count);
 			}
 		}
 
@@ -184,9 +184,9 @@ namespace Com.Evdanor.Evdanor_transfer.Utils.Task
 		static int GetChildsWidth (ITreeNode<T> self)
 		{
 			int cpt = 0;
-			foreach (var pu in self.GetChilds ())
+			foreach (var child in self.GetChilds ())
 			{
-				cpt += GetDisplayWidth (pu);
+				cpt += GetDisplayWidth (child);
 			}
 			return cpt;
 		}
