@@ -10,7 +10,7 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
         /// Builds the message for an exception and its inner exceptions, one after the other. A
         /// stack trace is added when output is at Trace or finer, or when logging at MegaTrace.
         /// </summary>
-        public static string GetExceptionString(LoggerLevel logTo, Exception e)
+        public static string GetExceptionString(LoggerLevel level, Exception e)
         {
             string dbgString = e.Message;
 
@@ -30,7 +30,7 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
             }
 
 
-            if (LoggerManager.Log.GetOutputLevel() <= LoggerLevel.Trace || logTo >= LoggerLevel.MegaTrace)
+            if (LoggerManager.Log.GetOutputLevel() <= LoggerLevel.Trace || level >= LoggerLevel.MegaTrace)
             {   //If we are at TRACE or more, we want the stack trace !
                 dbgString += "\r\n" + e.StackTrace;
             }
@@ -38,7 +38,7 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
             {
                 // Recursion follows the InnerException chain until it reaches null, so the depth
                 // is the length of the chain.
-                dbgString += "\r\n" + GetExceptionString(logTo,e.InnerException);
+                dbgString += "\r\n" + GetExceptionString(level,e.InnerException);
             }
             return dbgString;
         }

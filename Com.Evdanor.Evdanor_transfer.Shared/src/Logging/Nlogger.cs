@@ -246,9 +246,9 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
                 logfile.MaxArchiveFiles = _maxLogFileNumber;
                 // For "logs/log.txt" this gives "logs/log_{##}.zip"; NLog fills {##} with the date
                 // and sequence number.
-                var folder = Path.Combine(Path.GetDirectoryName(OutputFile), Path.GetFileNameWithoutExtension(OutputFile) + "_{##}.zip");
+                var archiveFileName = Path.Combine(Path.GetDirectoryName(OutputFile), Path.GetFileNameWithoutExtension(OutputFile) + "_{##}.zip");
                 logfile.ArchiveDateFormat = "yyyyMMdd";
-                logfile.ArchiveFileName = folder;
+                logfile.ArchiveFileName = archiveFileName;
             }
             else
             {
@@ -275,9 +275,9 @@ namespace Com.Evdanor.Evdanor_transfer.Logging
             _logger = NLog.LogManager.GetCurrentClassLogger();
         }
 
-        private static NLog.LogLevel ToLogLevel(LoggerLevel a)
+        private static NLog.LogLevel ToLogLevel(LoggerLevel level)
         {
-            switch (a)
+            switch (level)
             {
                 case LoggerLevel.Fatal:
                     return NLog.LogLevel.Fatal;
