@@ -22,7 +22,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
                 entityCast.Guid = Guid.NewGuid();
 
             // Without force, re-registering an already known Guid keeps the first stored instance.
-            ToEntity.Set(entityCast.Guid, entity, false);
+            Entities.Set(entityCast.Guid, entity, false);
         }
 
         public static void UnRegister(T entity)
@@ -31,26 +31,26 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
             if (entityCast == null)
                 throw new NullReferenceException("NULL or Can not work on this type, needs to be an Entity !");
 
-            ToEntity.Remove(entityCast.Guid);
+            Entities.Remove(entityCast.Guid);
         }
 
         public static T GetEntity(Guid key)
         {
-            return ToEntity.Get(key);
+            return Entities.Get(key);
         }
 
         public static List<T> GetEntities(IEnumerable<Guid> listGuids)
         {
             // A null list returns every registered entity, not an empty list.
             if (listGuids == null)
-                return ToEntity.Get().ToList();
+                return Entities.Get().ToList();
 
             var listEntities = new List<T>();
             foreach (var guid in listGuids)
             {
-                if (ToEntity.IsInCache(guid))
+                if (Entities.IsInCache(guid))
                 {
-                    var entity = ToEntity.Get(guid);
+                    var entity = Entities.Get(guid);
                     if(entity != null)
                         listEntities.Add(entity);
                 }
@@ -59,7 +59,7 @@ namespace Com.Evdanor.Evdanor_transfer.Utils
         }
 
         #region Fields
-        private static readonly ICache<Guid, T> ToEntity = new Cache<Guid, T>();
+        private static readonly ICache<Guid, T> Entities = new Cache<Guid, T>();
         #endregion
     }
 }
