@@ -28,7 +28,7 @@ namespace Com.Evdanor.Evdanor_transfer.SSO
         private string _confUrl;
         private string _code;
 
-        public ProxyManager CheckInternalProxy()
+        public ProxyManager GetProxy()
         {
             return _serverConfiguration.Proxy;
         }
