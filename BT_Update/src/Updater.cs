@@ -159,40 +159,28 @@ namespace BT_Update
 		public static void RestoreJson(string suffix)
 		{
 			_logger.WriteLine("restoring a json backup named " + suffix);
-			string applicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-			string str = "BT";
-			char directorySeparatorChar = Path.DirectorySeparatorChar;
 			// The trailing separator is needed so FileTools.GetFiles lists inside "BT" and not its
 			// parent.
-			string text = Path.Combine(applicationBase, str + directorySeparatorChar);
-			string directory = text;
-			string str2 = "backup";
-			directorySeparatorChar = Path.DirectorySeparatorChar;
-			string text2 = Path.Combine(directory, str2 + directorySeparatorChar);
-			FileInfo[] files = FileTools.GetFiles(text, "*.json");
+			string btDirectory = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "BT" + Path.DirectorySeparatorChar);
+			string backupDirectory = Path.Combine(btDirectory, "backup" + Path.DirectorySeparatorChar);
+			FileInfo[] files = FileTools.GetFiles(btDirectory, "*.json");
 			foreach (FileInfo fileInfo in files)
 			{
 				// Copies each current json back from its "<name>_<suffix>.json" backup; files with
 				// no backup stay as they are.
-				FileTools.TryCopy(Path.Combine(text2, Path.GetFileNameWithoutExtension(fileInfo.Name) + "_" + suffix + ".json"), Path.Combine(text, fileInfo.Name), force: true);
+				FileTools.TryCopy(Path.Combine(backupDirectory, Path.GetFileNameWithoutExtension(fileInfo.Name) + "_" + suffix + ".json"), Path.Combine(btDirectory, fileInfo.Name), force: true);
 			}
 		}
 
 		public static void BackupJson(string suffix)
 		{
 			_logger.WriteLine("making a json backup named " + suffix);
-			string applicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-			string str = "BT";
-			char directorySeparatorChar = Path.DirectorySeparatorChar;
-			string text = Path.Combine(applicationBase, str + directorySeparatorChar);
-			string directory = text;
-			string str2 = "backup";
-			directorySeparatorChar = Path.DirectorySeparatorChar;
-			string text2 = Path.Combine(directory, str2 + directorySeparatorChar);
-			FileInfo[] files = FileTools.GetFiles(text, "*.json");
+			string btDirectory = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "BT" + Path.DirectorySeparatorChar);
+			string backupDirectory = Path.Combine(btDirectory, "backup" + Path.DirectorySeparatorChar);
+			FileInfo[] files = FileTools.GetFiles(btDirectory, "*.json");
 			foreach (FileInfo fileInfo in files)
 			{
-				FileTools.TryCopy(Path.Combine(text, fileInfo.Name), Path.Combine(text2, Path.GetFileNameWithoutExtension(fileInfo.Name) + "_" + suffix + ".json"), force: true);
+				FileTools.TryCopy(Path.Combine(btDirectory, fileInfo.Name), Path.Combine(backupDirectory, Path.GetFileNameWithoutExtension(fileInfo.Name) + "_" + suffix + ".json"), force: true);
 			}
 		}
 
