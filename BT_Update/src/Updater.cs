@@ -36,8 +36,8 @@ namespace BT_Update
 			serviceController.Stop();
 			// Interface processes are killed right after the stop request, so they cannot hold
 			// installed files while the installer runs.
-			Process[] processesByName = Process.GetProcessesByName("BT_Interface");
-			foreach (Process process in processesByName)
+			Process[] interfaceProcesses = Process.GetProcessesByName("BT_Interface");
+			foreach (Process process in interfaceProcesses)
 			{
 				process.Kill();
 			}
@@ -62,9 +62,9 @@ namespace BT_Update
 					Thread.Sleep(250);
 				}
 			}
-			catch (Exception inner)
+			catch (Exception removeError)
 			{
-				throw new Exception("Failed removing ( " + inner.Message + " )", inner);
+				throw new Exception("Failed removing ( " + removeError.Message + " )", removeError);
 			}
 		}
 
@@ -72,10 +72,10 @@ namespace BT_Update
 		{
 			try
 			{
-				FileVersionInfo fileVersionInfo = null;
+				FileVersionInfo versionBefore = null;
 				if (exeFile != null)
 				{
-					fileVersionInfo = FileVersionInfo.GetVersionInfo(exeFile);
+					versionBefore = FileVersionInfo.GetVersionInfo(exeFile);
 				}
 				// The installer path is run directly as a program, with both target directories
 				// set to the updater's own folder.
@@ -88,16 +88,16 @@ namespace BT_Update
 				// settings and records "error".
 				if (exeFile != null)
 				{
-					FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(exeFile);
-					if (fileVersionInfo.FileVersion.Equals(versionInfo.FileVersion))
+					FileVersionInfo versionAfter = FileVersionInfo.GetVersionInfo(exeFile);
+					if (versionBefore.FileVersion.Equals(versionAfter.FileVersion))
 					{
 						throw new Exception("Installation hasn't changed version : skipping the update !");
 					}
 				}
 			}
-			catch (Exception inner)
+			catch (Exception installError)
 			{
-				throw new Exception("Failed updating ( " + inner.Message + " )", inner);
+				throw new Exception("Failed updating ( " + installError.Message + " )", installError);
 			}
 		}
 
@@ -194,9 +194,9 @@ namespace BT_Update
 				// which restores the settings.
 				Stop();
 			}
-			catch (Exception inner)
+			catch (Exception stopError)
 			{
-				throw new Exception("Failed stopping service and user interface", inner);
+				throw new Exception("Failed stopping service and user interface", stopError);
 			}
 			Install(msi, exeFile);
 		}
