@@ -115,10 +115,10 @@ namespace BT_Update
 		public static void WaitStart()
 		{
 			_logger.WriteLine("starting :D");
-			int num = 1;
+			int attempts = 1;
 			ServiceController serviceController = new ServiceController(ServiceName);
 			TryStart(serviceController);
-			DateTime dateTime = DateTime.UtcNow;
+			DateTime windowStart = DateTime.UtcNow;
 			// Every 30 seconds without Running, a stopped service gets another start attempt; the
 			// sixth such window throws, so the wait is about 150 seconds at most.
 			while (serviceController.Status != ServiceControllerStatus.Running)
@@ -126,7 +126,7 @@ namespace BT_Update
 				serviceController.Refresh();
 				_logger.WriteLine("waiting for starting, status is " + serviceController.Status.ToString());
 				Thread.Sleep(1000);
-				if (DateTime.UtcNow.Subtract(dateTime).TotalSeconds > 30.0)
+				if (DateTime.UtcNow.Subtract(windowStart).TotalSeconds > 30.0)
 				{
 					if (serviceController.Status == ServiceControllerStatus.Running)
 					{
@@ -136,10 +136,10 @@ namespace BT_Update
 					{
 						TryStart(serviceController);
 					}
-					num++;
-					dateTime = DateTime.UtcNow;
+					attempts++;
+					windowStart = DateTime.UtcNow;
 				}
-				if (num > 5)
+				if (attempts > 5)
 				{
 					throw new Exception("failed restarting service !");
 				}
@@ -149,11 +149,11 @@ namespace BT_Update
 		public static void ChangeState(string state)
 		{
 			string path = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "BT", "update_content.json");
-			string text = File.ReadAllText(path);
+			string content = File.ReadAllText(path);
 			_logger.WriteLine("Changing state from updating to " + state);
 			// Replaces every "updating" in the file, not only the state value.
-			text = text.Replace("updating", state);
-			File.WriteAllText(path, text);
+			content = content.Replace("updating", state);
+			File.WriteAllText(path, content);
 		}
 
 		public static void RestoreJson(string suffix)
