@@ -35,9 +35,9 @@ namespace BT_ServiceHealthCheck
         /// <param name="dir">The directory where to put the log file.</param>
         private void SetupLogger(string dir)
         {
-            string rpath = Path.Combine(dir, "log_install.txt");
+            string logPath = Path.Combine(dir, "log_install.txt");
 
-            LoggerManager.Log.SetFile(rpath);
+            LoggerManager.Log.SetFile(logPath);
             LoggerManager.Log.SetOutputLevel(LoggerLevel.Info);
             LoggerManager.Log.EnableLogArchive(false);
         }
@@ -50,8 +50,8 @@ namespace BT_ServiceHealthCheck
         {
             base.Install(stateSaver);
             // The install log is written next to the installed assembly.
-            string borigin = FileTools.GetDirectoryName(Context.Parameters["assemblypath"]);
-            SetupLogger(borigin);
+            string installDirectory = FileTools.GetDirectoryName(Context.Parameters["assemblypath"]);
+            SetupLogger(installDirectory);
 
             try
             {
@@ -94,19 +94,19 @@ namespace BT_ServiceHealthCheck
         /// </summary>
         private void checkJson()
         {
-            string borigin = FileTools.GetDirectoryName(Context.Parameters["assemblypath"]);
-            SetupLogger(borigin);
-            string jpath = Path.Combine(borigin, TransferManager.DefaultJsonFile);
+            string installDirectory = FileTools.GetDirectoryName(Context.Parameters["assemblypath"]);
+            SetupLogger(installDirectory);
+            string jsonPath = Path.Combine(installDirectory, TransferManager.DefaultJsonFile);
 
             // A missing file is not an error; only a file that exists has to load.
-            if (!FileTools.CheckFile(jpath))
+            if (!FileTools.CheckFile(jsonPath))
             {
                 // No json file, do not "fix" it
                 return;
             }
 
             // A load failure throws up to Install, which logs it and fails setup.
-            ConfigurationManager.LoadFrom<TransferManager>(jpath, false);
+            ConfigurationManager.LoadFrom<TransferManager>(jsonPath, false);
         }
 
         /// <summary>
