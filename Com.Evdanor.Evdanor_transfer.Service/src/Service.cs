@@ -352,9 +352,9 @@ namespace Com.Evdanor.Evdanor_transfer.Service
         /// <param name="input">Input request</param>
         /// <param name="output">Output request</param>
         /// <returns>Response to give</returns>
-        public static void Function(System.Net.HttpListenerRequest input, BrainTask fatherTask, System.Net.HttpListenerResponse output)
+        public static void HandleRequest(System.Net.HttpListenerRequest input, BrainTask fatherTask, System.Net.HttpListenerResponse output)
         {
-            bool cacheTest = true;
+            bool clearFilesCache = true;
 
             // We get back request and transform it to an enum
             HttpType requestType;
@@ -464,7 +464,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                         break;
 
                     case "/files":
-                        cacheTest = false;
+                        clearFilesCache = false;
                         response = ConfigurationManager.Serialize(CommunicationClass.GetFilesStatus(EvdanorTransfer.MainAppLauncher, body));
                         break;
 
@@ -547,7 +547,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
 
             GC.Collect();
 
-            if (cacheTest && CommunicationClass.FilesCache != null)
+            if (clearFilesCache && CommunicationClass.FilesCache != null)
             {
                 CommunicationClass.FilesCache.SetMaxEntry(0);
             }
@@ -573,7 +573,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             {
                 try
                 {
-                    Function(input, self, output);
+                    HandleRequest(input, self, output);
                 }
                 catch (Exception e)
                 {
