@@ -229,7 +229,7 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             BrainTask currentTask = fatherTask.AddBrainTask("SSO csr manager");
             ServerConfigurationCommunication serverConnecting = ConfigurationManager.Deserialize<ServerConfigurationCommunication>(jsonCo);
             serverConnecting.ActiveInternalProxy();
-            Guid serverGuid = ((Entity)serverConnecting.Server).Guid;
+            Guid serverGuid = serverConnecting.Server.Guid;
             
             //
             // Posting as a configuration
@@ -270,16 +270,16 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                         pair = CryptoManager.GetKeyPairWithDotNet(2048);
                     });
 
-                    string wait = ssoManager.WaitForCompletion(currentTask);
-                    SsoJson x = ConfigurationManager.Deserialize<SsoJson>(wait);
+                    string ssoResponse = ssoManager.WaitForCompletion(currentTask);
+                    SsoJson ssoInfo = ConfigurationManager.Deserialize<SsoJson>(ssoResponse);
 
                     EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.GeneratingKeys);
                     genKeyTask.WaitEnd(TimeSpan.FromSeconds(30));
                     EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.GeneratingCsr);
-                    string json = ssoManager.GetCertificate(currentTask, x, pair.Public, pair.Private);
+                    string json = ssoManager.GetCertificate(currentTask, ssoInfo, pair.Public, pair.Private);
 
                     // We save the result to the shared manager, so GUI can ask it !
-                    EvdanorAuthManager.Singleton.Add(serverGuid, x, json, pair);
+                    EvdanorAuthManager.Singleton.Add(serverGuid, ssoInfo, json, pair);
                     EvdanorAuthManager.Singleton.SetConfigurationStatus(serverGuid, BrainAuthStatus.Configured);
                 }
                 catch (Exception e)
