@@ -469,12 +469,12 @@ namespace Com.Evdanor.Evdanor_transfer.Service
                         break;
 
                     case "/logs":
-                        System.Text.StringBuilder str = new System.Text.StringBuilder(16384);
+                        System.Text.StringBuilder logs = new System.Text.StringBuilder(16384);
                         foreach (string line in LoggerManager.Log.MessageCache())
                         {
-                            str.Append(line);
+                            logs.Append(line);
                         }
-                        response = str.ToString();
+                        response = logs.ToString();
                         break;
 
                     default:
@@ -555,10 +555,10 @@ namespace Com.Evdanor.Evdanor_transfer.Service
             LoggerManager.Log.Write(LoggerLevel.Debug, $"{fatherTask} sending back to interface : '{output.StatusCode} {response}'\nIn response to : '{requestType} {requestFunction}'");
             if (!String.IsNullOrEmpty(response))
             {
-                byte[] buffer2 = System.Text.Encoding.UTF8.GetBytes(response);
+                byte[] responseBuffer = System.Text.Encoding.UTF8.GetBytes(response);
                 output.ContentEncoding = System.Text.Encoding.UTF8;
-                output.ContentLength64 = buffer2.Length;
-                output.OutputStream.Write(buffer2, 0, buffer2.Length);
+                output.ContentLength64 = responseBuffer.Length;
+                output.OutputStream.Write(responseBuffer, 0, responseBuffer.Length);
             }
         }
 
