@@ -37,11 +37,11 @@ namespace Com.Evdanor.Evdanor_transfer.Service
 
             try
             {
-                ServiceInstaller serviceInstaller = new ServiceInstaller();
-                InstallContext Context = new InstallContext("C:\\BT.log", null);
-                serviceInstaller.Context = Context;
-                serviceInstaller.ServiceName = TransferManager.ServiceName;
-                serviceInstaller.Uninstall(null);
+                ServiceInstaller previousInstaller = new ServiceInstaller();
+                InstallContext uninstallContext = new InstallContext("C:\\BT.log", null);
+                previousInstaller.Context = uninstallContext;
+                previousInstaller.ServiceName = TransferManager.ServiceName;
+                previousInstaller.Uninstall(null);
             }
             catch (Exception e)
             {
