@@ -96,14 +96,14 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
 
         public Guid Guid
         {
-            get { return ((IServerConfiguration)(_server)).Guid; }
-            set { ((IServerConfiguration)(_server)).Guid = value; }
+            get { return _server.Guid; }
+            set { _server.Guid = value; }
         }
 
         public string SftpDirectory
         {
-            get { return ((IServerConfiguration)(_server)).SftpDirectory; }
-            set { ((IServerConfiguration)(_server)).SftpDirectory = value; }
+            get { return _server.SftpDirectory; }
+            set { _server.SftpDirectory = value; }
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                 // null check.
                 _task.OnStopTask = new ThreadStart(() =>
                                                 {
-                                                    ((IDisposable)uploader)?.Dispose();
+                                                    uploader?.Dispose();
                                                 });
             _task.Start(new ThreadStart(() => Run(_task)), ThreadPriority.Normal);
             }
@@ -495,7 +495,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         public void Stop()
         {
             _task.Stop();
-            ((IDisposable)uploader)?.Dispose();
+            uploader?.Dispose();
         }
 
         public BrainTask GetValue()
