@@ -173,10 +173,10 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         /// <summary>
         /// Update file list
         /// </summary>
-        /// <param name="task"></param>
-        public void SetJob(string[] task)
+        /// <param name="files"></param>
+        public void SetJob(string[] files)
         {
-            if (task == null)
+            if (files == null)
                 return;
 
             lock (_lockInput)
@@ -188,7 +188,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                 if (Inputs != null)
                     throw new InvalidOperationException("Cannot give _jobs to a working thread !");
 
-                Inputs = task;
+                Inputs = files;
                 // Update is what makes ShouldUpdate true in WaitForJobs, so Inputs must be
                 // assigned before it.
                 _task.Update();
