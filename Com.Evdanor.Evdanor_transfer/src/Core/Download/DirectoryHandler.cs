@@ -417,19 +417,19 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             set
             {
                 _checkDelay = value;
-                int test = 0;
+                int shareCacheDelay = 0;
                 // Only non-local sources read the system's shared-directory cache delay, in
                 // seconds. Local sources use 0, which never raises the delay.
                 if (Type != DocType.Local)
                 {
-                    test = RegistryHelper.GetMaxCacheDelay();
+                    shareCacheDelay = RegistryHelper.GetMaxCacheDelay();
                 }
 
                 // The stability delay is raised to at least the share cache delay, so a cached,
                 // stale size or time is not taken as stable.
-                if (test > _checkDelay.TotalSeconds)
+                if (shareCacheDelay > _checkDelay.TotalSeconds)
                 {
-                    _checkDelay = new TimeSpan(0, 0, test);
+                    _checkDelay = new TimeSpan(0, 0, shareCacheDelay);
                     LoggerManager.Log.Info("Windows settings : shared directory cache delay is greater than file stability delay.");
                 }
                 // The cap at UpdateDelay is applied last and wins over the registry floor. For
