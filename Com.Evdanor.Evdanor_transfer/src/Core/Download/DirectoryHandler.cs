@@ -159,7 +159,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
         /// <summary>
         /// Time before a file is deleted from bt directory.
         /// </summary>
-        private TimeSpan _old;
+        private TimeSpan _dataLifespan;
 
         /// <summary>
         /// Task running this directory handler.
@@ -443,18 +443,18 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
         }
 
         /// <summary>
-        /// Encapsulation of the _old member
+        /// Encapsulation of the _dataLifespan member
         /// </summary>
         [JsonProperty("DataLifespan")]
         public TimeSpan DataLifespan
         {
             get
             {
-                return _old;
+                return _dataLifespan;
             }
             set
             {
-                _old = value;
+                _dataLifespan = value;
                 OnPropertyChanged("DataLifespan");
             }
         }
@@ -538,7 +538,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             // setters' clamping and registry lookup do not run for them.
             _updateDelay = new TimeSpan(0, 0, 10);
             _checkDelay = new TimeSpan(0, 0, 3);
-            _old = new TimeSpan(30, 0, 0, 0);
+            _dataLifespan = new TimeSpan(30, 0, 0, 0);
 
             // Force update.
             _lastUpdate = DateTime.Now.AddMonths(-1).ToUniversalTime();
