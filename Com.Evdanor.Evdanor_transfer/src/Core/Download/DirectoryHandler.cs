@@ -1134,7 +1134,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             // the connection below.
             if (null != Credentials && Type == DocType.Networked)
             {
-                using (NetApiConnection ip = new NetApiConnection())
+                using (NetApiConnection connection = new NetApiConnection())
                 {
                     /*  input  : E:\pouet\tout.txt 7
                      *  output : E:\pouet\ 7
@@ -1152,7 +1152,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
 
                     // The scan runs inside the using block, so the connection stays open for the
                     // whole scan and transfer.
-                    if (ip.NetUseWithCredentials(remote, Credentials))
+                    if (connection.NetUseWithCredentials(remote, Credentials))
                     {
                         GatherFilesConnected(self);
                         return;
@@ -1164,7 +1164,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
                         // Win32Exception.
                         throw new Exception(
                             "NetApi failed to use the specified credentials on the UNC directory : " + remote,
-                            new Win32Exception(ip.LastError));
+                            new Win32Exception(connection.LastError));
                     }
                 }
             }
