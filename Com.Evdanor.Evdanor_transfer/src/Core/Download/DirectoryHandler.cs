@@ -1191,37 +1191,37 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
         /// <summary>
         /// Checks if a file has been transfered already in order not to relay the operation
         /// </summary>
-        /// <param name="a">The file to check information from</param>
+        /// <param name="file">The file to check information from</param>
         /// <returns>True if the file as been transfered, false elsewhere.</returns>
-        public bool IsOnHost(FileInfo a)
+        public bool IsOnHost(FileInfo file)
         {
             // Files older than the data lifespan are skipped when copying.
-            if (a.LastWriteTimeUtc < DateTime.UtcNow - DataLifespan && IsCopy)
+            if (file.LastWriteTimeUtc < DateTime.UtcNow - DataLifespan && IsCopy)
             {
-                LoggerManager.Log.Debug("File : " + a.FullName + " exceed max file age (skipping).");
+                LoggerManager.Log.Debug("File : " + file.FullName + " exceed max file age (skipping).");
                 return true;
             }
 
             // Bigger file can bring big trouble !
-            if (a.Length >= DirectoryHandler.MaxFileSize)
+            if (file.Length >= DirectoryHandler.MaxFileSize)
             {
-                LoggerManager.Log.Debug("File : " + a.FullName + " exceed max file size (skipping).");
+                LoggerManager.Log.Debug("File : " + file.FullName + " exceed max file size (skipping).");
                 return true;
             }
 
-            string fileCacheName = this.GetFileCacheName(a);
+            string fileCacheName = this.GetFileCacheName(file);
             FileData fileData = _cachedFiles.Get(fileCacheName);
 
             if (null != fileData)
             {
                 // On a cache hit, the stored write time and size must both still match.
-                return (fileData.LastModification == a.LastWriteTimeUtc
-                    && fileData.Size == a.Length);
+                return (fileData.LastModification == file.LastWriteTimeUtc
+                    && fileData.Size == file.Length);
             }
 
             // On a cache miss, a file already in the output folder under the expected name counts
             // as transferred. It is then cached so later scans skip this check.
-            string hostName = this.GetHostFilename(a);
+            string hostName = this.GetHostFilename(file);
             FileInfo hostInfos;
             try
             {
@@ -1229,7 +1229,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             }
             catch (Exception e)
             {
-                throw new Exception("was " + a.FullName + ", going to : " + Path.Combine(OutputDir, hostName), e);
+                throw new Exception("was " + file.FullName + ", going to : " + Path.Combine(OutputDir, hostName), e);
             }
 
             if (!hostInfos.Exists)
@@ -1239,13 +1239,13 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             // time. The output length is compared with the source length.
             fileData = new FileData(
                         hostName,
-                        a.LastWriteTimeUtc,
+                        file.LastWriteTimeUtc,
                         hostInfos.Length);
 
             _cachedFiles.Set(fileCacheName, fileData);
 
-            return (fileData.LastModification == a.LastWriteTimeUtc &&
-                    fileData.Size == a.Length);
+            return (fileData.LastModification == file.LastWriteTimeUtc &&
+                    fileData.Size == file.Length);
         }
 
         /// <summary>
