@@ -50,7 +50,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         /// This field is static, so every FilesUploader shares one limit and the last value set
         /// wins.
         /// </summary>
-        private static int _fileSize;
+        private static int _bigFilesLimit;
 
         private bool _isStarted;
 
@@ -60,13 +60,13 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         {
             get
             {
-                return _fileSize;
+                return _bigFilesLimit;
             }
             set
             {
                 // Values are in KB and raised to at least 512. The default 4096 gives BigFilesSize
                 // = 4,194,304 bytes, and setting 100 stores 512, which gives 524,288 bytes.
-                _fileSize = Math.Max(value, MinimalBigFileSize);
+                _bigFilesLimit = Math.Max(value, MinimalBigFileSize);
             }
         }
 
@@ -74,7 +74,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
         {
             get
             {
-                return _fileSize*1024;
+                return _bigFilesLimit*1024;
             }
         }
 
