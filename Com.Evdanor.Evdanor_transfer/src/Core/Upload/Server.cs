@@ -290,7 +290,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
 		/// Files whose size is at least this threshold go to the big-file sender. Smaller files go
 		/// to the small-file sender.
 		/// </summary>
-		private readonly int _bigFiles = FilesUploader.BigFilesSize;
+		private readonly int _bigFilesSize = FilesUploader.BigFilesSize;
 
 		private readonly object _lockInput;
 
@@ -603,13 +603,13 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
           // take from the end, so the newest file of the last batch is sent first.
           _bigFileQueue = _bigFileQueue
             .Concat(_queuedFileList
-              .Where(p => p.Size >= _bigFiles)
+              .Where(p => p.Size >= _bigFilesSize)
               .OrderBy(p => p.LastModification))
             .ToList();
 
           _smallFileQueue = _smallFileQueue
             .Concat(_queuedFileList
-              .Where(p => p.Size < _bigFiles)
+              .Where(p => p.Size < _bigFilesSize)
               .OrderBy(p => p.LastModification))
             .ToList();
           
