@@ -519,8 +519,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
       string messName = Path.Combine(ServerDirectory, fileName);
       // The empty marker file means "not yet sent to this server". Its last write time carries the
       // file date, which QueueFromFiles reads back to rebuild the queue after a restart.
-      var f = File.Create(messName);
-      f.Close();
+      File.Create(messName).Close();
       File.SetLastWriteTimeUtc(messName, fileDate);
       var fileData = new FileData(Path.Combine(_filesDirectory, fileName), fileDate, filesize);
       lock (_tempFileList)
