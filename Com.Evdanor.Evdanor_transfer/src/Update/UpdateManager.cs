@@ -105,9 +105,9 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         {
             var backupDir = Path.Combine(dataDir, "backup" + Path.DirectorySeparatorChar);
             FileTools.TryCopy(Path.Combine(dataDir, "evdanor-transfer.json"), Path.Combine(backupDir, "evdanor-transfer_" + suffix + ".json"));
-            // This builds the same backup path as backupDir above. The suffix is the running
-            // version, so a backup taken under another version is not overwritten.
-            FileTools.TryCopy(Path.Combine(dataDir, "save.json"), Path.Combine(dataDir, "backup" + Path.DirectorySeparatorChar, "save_" + suffix + ".json"));
+            // The suffix is the running version, so a backup taken under another version is not
+            // overwritten.
+            FileTools.TryCopy(Path.Combine(dataDir, "save.json"), Path.Combine(backupDir, "save_" + suffix + ".json"));
         }
 
         private static void RestoreJson(string dataDir, string suffix)
