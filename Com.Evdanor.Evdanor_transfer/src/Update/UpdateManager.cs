@@ -37,10 +37,10 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         /// <summary>
         ///     Creates an instance of UpdateManager
         /// </summary>
-        /// <param name="src"></param>
-        public UpdateManager(BrainTask src)
+        /// <param name="fatherTask"></param>
+        public UpdateManager(BrainTask fatherTask)
         {
-            _fatherTask = src;
+            _fatherTask = fatherTask;
             string ExecutingDir = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
             // The cache is keyed by the remote signature string, so each published installer gets
             // its own status entry.
