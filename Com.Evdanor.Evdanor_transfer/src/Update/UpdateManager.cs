@@ -68,7 +68,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         ///     Return the signature of last version of the program
         /// </summary>
         /// <returns>The binary signature.</returns>
-        private string getLastModified(BrainTask task)
+        private string GetLastSignature(BrainTask task)
         {
             IServerConfiguration conf = GetEvdanorConfiguration();
             if (conf == null) return null; // Not configured, BT may be testing
@@ -121,7 +121,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
 
         private static string DownloadBinary(string path, BrainTask task)
         {
-            // There is no null check here; the only caller runs this after getLastModified has
+            // There is no null check here; the only caller runs this after GetLastSignature has
             // already found a configured server.
             IServerConfiguration conf = GetEvdanorConfiguration();
             Stream stream = conf.GetStream();
@@ -157,7 +157,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
             }
         }
 
-        private void Upgrade(string modified, BrainTask task)
+        private void Upgrade(string lastSignature, BrainTask task)
         {
             string tmpPath = Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "update.msi");
 
@@ -194,7 +194,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
             BackupJson(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "BT"), AssemblyInformation.Version.ToString());
 
             // Save the download status (to not refresh the update again and again)
-            _statusCache.Set(modified, UpdateStatus.Updating, false);
+            _statusCache.Set(lastSignature, UpdateStatus.Updating, false);
             // The status is saved before the updater starts, so a restart caused by the install
             // does not try the same version again.
             _statusCache.Save();
@@ -229,21 +229,21 @@ namespace Com.Evdanor.Evdanor_transfer.Update
                     if (current.ShouldClose()) break;
 
                     //Check for update
-                    string lastModified = getLastModified(current);
-                    if (lastModified == null) continue; // Evdanor not set
+                    string lastSignature = GetLastSignature(current);
+                    if (lastSignature == null) continue; // Evdanor not set
 
                     // Any stored status other than None, including Error, blocks retries for that
                     // signature. A failed installer is only retried after a new one is published.
-                    if (_statusCache.Get(lastModified) != UpdateStatus.NotDownloaded) continue; // Already updating or up to date
+                    if (_statusCache.Get(lastSignature) != UpdateStatus.NotDownloaded) continue; // Already updating or up to date
 
                     // Upgrade (will restart service if possible)
                     try
                     {
-                        Upgrade(lastModified, current);
+                        Upgrade(lastSignature, current);
                     }
                     catch (Exception exception) // Binary could not be replaced
                     {
-                        _statusCache.Set(lastModified, UpdateStatus.Error, false);
+                        _statusCache.Set(lastSignature, UpdateStatus.Error, false);
                         _statusCache.Save();
                         LoggerManager.Log.Info(exception);
                     }
