@@ -34,12 +34,12 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
                     using (var b = new SecureString())
                     {
                         // The remaining bytes are the UTF-8 text of the protected password.
-                        var test = bytes.Skip(8)
+                        var bytesPassword = bytes.Skip(8)
                             .ToArray();
                         // LocalMachine scope means only data protected on the same machine can be
                         // unprotected here.
                         b.FromString(
-                            WindowsProtectionManager.Unprotect(Encoding.UTF8.GetString(test),
+                            WindowsProtectionManager.Unprotect(Encoding.UTF8.GetString(bytesPassword),
                                 System.Security.Cryptography.DataProtectionScope.LocalMachine));
 
                         if (!networkPassord.IsEqualTo(b))
