@@ -65,13 +65,13 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
             // Capacity is twice MaxFileInfo per directory; with 3 directories and 5000 entries
             // that is 30000.
             FilesCache = new Cache<string, BtFiles>(max: 2 * transferManager.FileDownloader.DirList.Count * MaxFileInfo, flushFunc: ResetOnOverflow);
-            foreach (var file in transferManager.FileDownloader.DirList)
+            foreach (var handler in transferManager.FileDownloader.DirList)
             {
-                foreach (var a in file.GetStatusFiles())
+                foreach (var status in handler.GetStatusFiles())
                 {
                     // Cache has no way to hold back the overflow notice, so an overflow here
                     // resets the cache as any other does.
-                    FilesCache.Set(a.Filename, a);
+                    FilesCache.Set(status.Filename, status);
                 }
             }
         }
