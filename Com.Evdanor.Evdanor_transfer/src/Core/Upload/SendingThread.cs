@@ -448,10 +448,10 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Upload
                     {
                         // Only files in filesToSend are marked and removed, so files left out by
                         // halving or by the one-at-a-time rule stay in List for the next batch.
-                        foreach (var fileCon in filesToSend)
+                        foreach (var file in filesToSend)
                         {
-                            ServerConfig.MarkAsSent(fileCon.Name);
-                            List.Remove(fileCon);
+                            ServerConfig.MarkAsSent(file.Name);
+                            List.Remove(file);
                         }
 
                         filesToSend.Clear();
