@@ -1258,11 +1258,11 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             DateTime end = DateTime.UtcNow - DataLifespan;
             Stack<KeyValuePair<string, FileData>> toRemove = new Stack<KeyValuePair<string, FileData>>();
 
-            foreach (KeyValuePair<string, FileData> a in _cachedFiles.GetPairs())
+            foreach (KeyValuePair<string, FileData> pair in _cachedFiles.GetPairs())
             {
-                if (a.Value.LastModification < end)
+                if (pair.Value.LastModification < end)
                 {
-                    toRemove.Push(a);
+                    toRemove.Push(pair);
                 }
             }
 
