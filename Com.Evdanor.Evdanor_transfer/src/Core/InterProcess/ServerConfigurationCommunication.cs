@@ -55,11 +55,11 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
             this.ActiveInternalProxy();
             // Falls back to the root task when the server has none; the test then runs as a child
             // task named "Upload Tester".
-            BrainTask test = Server.Task ?? BrainTask.Root;
+            BrainTask parentTask = Server.Task ?? BrainTask.Root;
             // The uploader is disposed when the test ends, even when TestUpload throws.
             using (IUploader uploader = UploaderManager.Factory.MakeUploader(Server))
             {
-                uploader.TestUpload(test.AddBrainTask("Upload Tester"), "");
+                uploader.TestUpload(parentTask.AddBrainTask("Upload Tester"), "");
             }
         }
 
