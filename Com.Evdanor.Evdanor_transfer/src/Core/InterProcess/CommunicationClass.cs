@@ -36,13 +36,13 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
 
         public static List<BtFiles> GetFilesStatus(TransferManager transferManager, string filter)
         {
-            IEnumerable<BtFiles> sortedBtFiles;
+            IEnumerable<BtFiles> btFiles;
 
             // A filter bypasses the cache and builds the list directly, so filtered results never
             // fill or reset FilesCache.
             if (!string.IsNullOrEmpty(filter))
             {
-                sortedBtFiles = transferManager.BuildFileList(filter);
+                btFiles = transferManager.BuildFileList(filter);
             }
             else
             {
@@ -50,11 +50,11 @@ namespace Com.Evdanor.Evdanor_transfer.Core.InterProcess
                 // ResetOnOverflow clears it.
                 if (FilesCache == null)
                     RebuildFileStatus(transferManager);
-                sortedBtFiles = FilesCache.Get();
+                btFiles = FilesCache.Get();
             }
 
             // Date is a string in BtFiles.DateFormat, so ordering the text gives newest first.
-            return sortedBtFiles.OrderByDescending(p => p.Date)
+            return btFiles.OrderByDescending(p => p.Date)
                 .Take(MaxFileInfo)
                 .ToList();
         }
