@@ -709,12 +709,12 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
                 try
                 {
                     // upon delete the file is set tmp in order to dont wake up the dircheck worker.
-                    FileTools.RemoveFile(Path.Combine(file.Directory.FullName, GiveMeThatfuckingTempName(file.Name)));
+                    FileTools.RemoveFile(Path.Combine(file.Directory.FullName, GetTempName(file.Name)));
                     // The source is first renamed inside its own folder to a name starting with
                     // '.', which the default exclude pattern ".*" matches, so the scan does not
                     // pick it up again. For example, "report.csv" becomes ".report.csv.b3temp".
                     // Any leftover file with that name is removed first so the rename can succeed.
-                    file.MoveTo(Path.Combine(file.Directory.FullName, GiveMeThatfuckingTempName(file.Name)));
+                    file.MoveTo(Path.Combine(file.Directory.FullName, GetTempName(file.Name)));
                 }
                 catch (Exception e)
                 {
@@ -727,7 +727,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
             }
 
             // We move files in a temp directory since its faster
-            string tmp = Path.Combine(OutputDir, GiveMeThatfuckingTempName(outputName));
+            string tmp = Path.Combine(OutputDir, GetTempName(outputName));
             // The data is written under a dot-prefixed temporary name in OutputDir and given its
             // final name only once the copy is complete. Readers of the output folder therefore
             // never see a partial file under the final name.
@@ -759,7 +759,7 @@ namespace Com.Evdanor.Evdanor_transfer.Core.Download
                 file.Delete();
         }
 
-        private string GiveMeThatfuckingTempName(string fileName)
+        private string GetTempName(string fileName)
         {
             return '.' + fileName + ".b3temp";
         }
