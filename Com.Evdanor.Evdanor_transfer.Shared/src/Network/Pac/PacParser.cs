@@ -41,9 +41,9 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         private static DateTime _pacTime = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(UpdateInterval + 1));
 
         private static Engine _evalEngine;
-        private static string _lclOutput;
+        private static string _scriptOutput;
         
-        private static readonly object Obj = new object();
+        private static readonly object ScriptLock = new object();
 
         public static string PacEcmaScript
         {
@@ -53,7 +53,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                 // The setter and each lookup take this lock. An unchanged script skips the rebuild. A new
                 // script gets a fresh engine, so functions defined by the previous script do not
                 // carry over.
-                lock (Obj)
+                lock (ScriptLock)
                 {
                     if(_pacEcmaScript == value)
                         return;
@@ -93,7 +93,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
 
         private static void SetOutput(string value)
         {
-            _lclOutput = value;
+            _scriptOutput = value;
         }
 
 
@@ -315,12 +315,12 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             // The result comes back through setOutput. "PROXY p:8080; DIRECT" splits into "PROXY
             // p:8080" and " DIRECT", and the leading space is trimmed later. The engine and its
             // output are shared by every server, so lookups run one at a time.
-            lock (Obj)
+            lock (ScriptLock)
             {
                 _evalEngine.SetValue("__pacUrl", url).SetValue("__pacHost", host);
                 _evalEngine.Execute("setOutput(FindProxyForURL( __pacUrl , __pacHost ))");
 
-                return _lclOutput.Split(';');
+                return _scriptOutput.Split(';');
             }
         }
 
