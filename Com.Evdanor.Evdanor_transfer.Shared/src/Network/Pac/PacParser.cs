@@ -328,7 +328,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         /// Returns a proxy corresponding to the last PAC File downloaded.
         /// </summary>
         /// <returns>A connected proxy Manager or a blackhole Proxy Manager</returns>
-        private static ProxyManager getProxyFromConfig(IServerConfiguration configuration)
+        private static ProxyManager FindWorkingProxy(IServerConfiguration configuration)
         {
             ProxyManager proxy = new ProxyManager("",80,ProxyType.None);
             char[] searchWhiteSpace = { ' ' };
@@ -435,7 +435,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                     Proxy = inConfig.Proxy,
                     UrlHost = inConfig.UrlHost
                 };
-                return getProxyFromConfig(config);
+                return FindWorkingProxy(config);
             }
         }
 
@@ -487,10 +487,10 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             // Check for new config
             LoggerManager.Log.Info("Changing pac target to : " + url);
 
-            BrainTask myLoc =  BrainTask.Root.AddBrainTask("SetupProxyPac");
+            BrainTask task = BrainTask.Root.AddBrainTask("SetupProxyPac");
             // request the pac URL directly
             HttpMessage req = new HttpRequest(HttpType.Get,url);
-            HttpReader response = HttpClient.GetDirectResponse(req, myLoc, null);
+            HttpReader response = HttpClient.GetDirectResponse(req, task, null);
             LoggerManager.Log.Trace("Pac proxy requested : " + req + "\r\nResponse is  :" + response);
 
             if(LoggerManager.Log.GetOutputLevel() > LoggerLevel.Debug)
