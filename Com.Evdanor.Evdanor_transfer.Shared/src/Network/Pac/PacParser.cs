@@ -165,7 +165,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         {
             try
             {
-                var ha = System.Net.Dns.GetHostEntry(host);
+                System.Net.Dns.GetHostEntry(host);
                 return true;
             }
             catch { }
@@ -391,8 +391,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                     configuration.Proxy = proxy;
                     try
                     {
-                        var result = TestConnection(configuration);
-                        if (result)
+                        if (TestConnection(configuration))
                             return proxy; // We found a working proxy,
                         // A false result can still become the fallback. A combination that threw
                         // is only logged.
@@ -453,8 +452,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
 
             try
             {
-                var testConnectionHeader = uploader.TestConnection(task);
-                return (testConnectionHeader);
+                return uploader.TestConnection(task);
             }
             catch (Exception e)
             {
