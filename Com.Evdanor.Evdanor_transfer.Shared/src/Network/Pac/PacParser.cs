@@ -357,11 +357,11 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                 // colon the port is 80. The keyword is upper-cased before lookup.
                 var proxyType = "DIRECT";
                 LoggerManager.Log.Info(possibleProxy);
-                string theProxy;
+                string proxyHost;
                 int port;
                  if (possibleProxy.StartsWith("DIRECT") )
                 {
-                    theProxy = "direct";
+                    proxyHost = "direct";
                     port = 9999;
                 }
                 else
@@ -369,11 +369,11 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                     //Split out the proxy names
                     proxyType = possibleProxy.Split(searchWhiteSpace)[0].ToUpper();
                     var possibleProxyName = possibleProxy.Split(searchWhiteSpace)[1];
-                    theProxy = possibleProxyName;
+                    proxyHost = possibleProxyName;
                     port = 80;
                     if (possibleProxyName.Contains(':'))
                     {
-                        theProxy = possibleProxyName.Split(searchColon)[0];
+                        proxyHost = possibleProxyName.Split(searchColon)[0];
                         port = int.Parse(possibleProxyName.Split(searchColon)[1]);
                     }
                 }
@@ -381,7 +381,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
                 foreach (var possibleType in NameToProxy.Get(proxyType))
                 {
                     LoggerManager.Log.Info("PAC trying '" + possibleType + "' proxy");
-                    proxy = new ProxyManager(theProxy,port,possibleType)
+                    proxy = new ProxyManager(proxyHost,port,possibleType)
                     {
                         ProxyCredentials = Credentials
                     };
@@ -448,7 +448,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
 
             BrainTask task = BrainTask.Root.AddBrainTask("PacConfigTester");
 
-            var str = "Proxy : '" + config.Proxy.ProxyHost + "' [" + config.Proxy.ProxyType + "] to '" + config.UrlHost + "' : ";
+            var proxyDescription = "Proxy : '" + config.Proxy.ProxyHost + "' [" + config.Proxy.ProxyType + "] to '" + config.UrlHost + "' : ";
 
             try
             {
@@ -458,7 +458,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
             {
                 // The message names the proxy host, type and target, so the log shows which
                 // combination failed.
-                throw new Exception(str + e);
+                throw new Exception(proxyDescription + e);
             }
         }
 
