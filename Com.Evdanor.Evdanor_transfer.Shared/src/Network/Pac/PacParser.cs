@@ -25,17 +25,17 @@ namespace Com.Evdanor.Evdanor_transfer.Network.Pac
         /// </summary>
         public static int UpdateInterval
         {
-            get => _update;
+            get => _updateInterval;
             set
             {
-                _update = value;
+                _updateInterval = value;
                 _pacTime = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(UpdateInterval + 1));
             }
         }
         
-        private static int _update = 30;
+        private static int _updateInterval = 30;
         /// <summary>
-        /// This relies on textual order: _update is initialised first, so the getter reads 30.
+        /// This relies on textual order: _updateInterval is initialised first, so the getter reads 30.
         /// _pacTime then starts 31 s in the past, which makes the first ReloadPac fetch right away.
         /// </summary>
         private static DateTime _pacTime = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(UpdateInterval + 1));
