@@ -29,8 +29,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         public static HttpReader NegotiateAuth(Stream stream, HttpRequest initialRequest, SecuredCredentials credentials)
         {
             LoggerManager.Log.Info("HTTP : Negotiating authentication");
-            string auth = "none";
-            string content = "none";
+            string challengeHeader = "none";
+            string responseHeader = "none";
 
             // The first attempt goes out with no credentials; only a 401 or 407 starts the
             // negotiation.
@@ -44,12 +44,12 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                 // 401 uses the server headers and 407 uses the proxy headers; the pair is passed
                 // on to the negotiator.
                 case 401:
-                    auth = "WWW-Authenticate";
-                    content = "Authorization";
+                    challengeHeader = "WWW-Authenticate";
+                    responseHeader = "Authorization";
                     break;
                 case 407:
-                    auth = "Proxy-Authenticate";
-                    content = "Proxy-Authorization";
+                    challengeHeader = "Proxy-Authenticate";
+                    responseHeader = "Proxy-Authorization";
                     break;
                 case 403:
                     throw new Exception("Invalid authentication ?");
@@ -58,11 +58,11 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     return reply;
             }
             string authType = "BASIC"; // We default to BASIC auth
-            if (reply.GetHeaderValue(auth) != "")
+            if (reply.GetHeaderValue(challengeHeader) != "")
             {
                 // Only the first word counts; "Negotiate, NTLM" gives "NEGOTIATE," with its comma
                 // and so ends up unsupported.
-                authType = reply.GetHeaderValue(auth).Trim().Split(' ')[0].ToUpper(); // We take the first word as the auth required
+                authType = reply.GetHeaderValue(challengeHeader).Trim().Split(' ')[0].ToUpper(); // We take the first word as the auth required
                 if (OverrideAuthToBasic)
                 {
                     LoggerManager.Log.Debug("Authentication scheme was '" + authType + "', but is forced to 'BASIC'");
@@ -88,7 +88,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network
             {
                 throw new NotImplementedException("unsupported authentication method : " + authType);
             }
-            CyviRia.Http.Auth.AuthNegotiator authNegotiator = new CyviRia.Http.Auth.AuthNegotiator(initialRequest, stream, baseAuthenticator, auth, content);
+            CyviRia.Http.Auth.AuthNegotiator authNegotiator = new CyviRia.Http.Auth.AuthNegotiator(initialRequest, stream, baseAuthenticator, challengeHeader, responseHeader);
             return authNegotiator.Authenticate(reply);
         }
     }
