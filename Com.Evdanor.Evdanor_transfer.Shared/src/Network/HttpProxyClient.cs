@@ -101,17 +101,17 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 
 			// Target as "host:port", e.g. "files.example:443". IPv6 hosts arrive already bracketed
 			// from GetHost.
-			var client = new HttpRequest(HttpType.Connect, String.Format("{0}:{1}", host, port));
+			var request = new HttpRequest(HttpType.Connect, String.Format("{0}:{1}", host, port));
 
 			HttpReader reader;
 			// A null or empty username sends CONNECT without authentication.
 			if (!String.IsNullOrEmpty(_proxyUsername))
 			{
-				reader = client.NegotiateAuthentication(new SecuredCredentials("", _proxyUsername, _proxyPassword), stream);
+				reader = request.NegotiateAuthentication(new SecuredCredentials("", _proxyUsername, _proxyPassword), stream);
 			}
 			else
 			{
-				reader = client.GetResponse(stream);
+				reader = request.GetResponse(stream);
 			}
 			
 
