@@ -157,10 +157,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 				return ret;
 			}
 
-			var fullAuthenticateStr = headerValue;
-
-			var mode = fullAuthenticateStr.Split(' ')[0].ToUpper().Trim();
-			var value = fullAuthenticateStr.Substring(mode.Length);
+			var mode = headerValue.Split(' ')[0].ToUpper().Trim();
+			var value = headerValue.Substring(mode.Length);
 
 			ret.Set("type", mode);
 			var splitValue = value.Split('=');
