@@ -173,14 +173,14 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 
 				// A comma counts as a separator only after the last quote, so realm="a,b", nonce
 				// keeps a,b intact.
-				var nextElemEnd = Math.Max(0, parsed.LastIndexOf('"'));
-				var valueEnd = parsed.Substring(nextElemEnd).LastIndexOf(',');
+				var lastQuote = Math.Max(0, parsed.LastIndexOf('"'));
+				var valueEnd = parsed.Substring(lastQuote).LastIndexOf(',');
 
 				if (valueEnd == -1) {
 					valueEnd = parsed.Length;
 				}
 				else {
-					valueEnd += nextElemEnd;
+					valueEnd += lastQuote;
 				}
 
 				var val = parsed.Substring(0, valueEnd).Replace("\"", "");
