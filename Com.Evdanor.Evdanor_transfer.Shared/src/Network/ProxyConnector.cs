@@ -16,7 +16,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 			try {
 				ret = ThrottledTcpClient.GetTcpClient();
 				// The proxy connect timeout is a fixed 10 s.
-				ret.Connect(proxyConf.ProxyHost, proxyConf.ProxyPort, 10000);
+				ret.Connect(proxyConf.ProxyHost, proxyConf.ProxyPort, ThrottledTcpClient.DEFAULT_CONNECTION_TIMEOUT);
 				// Set before the handshake because HttpProxyClient's error messages read it.
 				ret.Configuration = configuration;
 				proxyConf.SendConnectionCmd(ret, HttpTools.GetHost(configuration.UrlHost), configuration.Port);

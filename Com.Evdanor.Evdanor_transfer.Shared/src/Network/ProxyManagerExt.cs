@@ -25,7 +25,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 				if (connectionTimeout != 0) {
 					ret.Connect(null, -1, connectionTimeout);
 				} else {
-					ret.Connect(null, -1, 10000);
+					ret.Connect(null, -1, ThrottledTcpClient.DEFAULT_CONNECTION_TIMEOUT);
 				}
 			} catch (System.Exception ex) {
 				ret?.Close();

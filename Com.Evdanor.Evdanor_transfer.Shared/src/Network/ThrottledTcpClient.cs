@@ -12,7 +12,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         public IServerConfiguration Configuration { get; set; }
         private int timeOut = DefaultTimeOutValue;
 
-        private const int DEFAULT_CONNECTION_TIMEOUT = 10*1000;
+        internal const int DEFAULT_CONNECTION_TIMEOUT = 10*1000;
         public static int DefaultTimeOutValue = 10*1000; // 10 Seconds
         private SslStream _internalSslStream;
         private NetworkStream _internalNetStream;
