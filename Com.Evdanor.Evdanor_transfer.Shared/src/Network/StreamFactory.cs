@@ -13,13 +13,13 @@ namespace Com.Evdanor.Evdanor_transfer.Network
     {
         public Stream GetStream(IServerConfiguration self, int connectionTimeout)
         {
-            ThrottledTcpClient thCli = self.GetTcpClient(connectionTimeout);
+            ThrottledTcpClient tcpClient = self.GetTcpClient(connectionTimeout);
             SslStream stream;
             switch (self.Protocol)
             {
                 case ProtocolType.Https:
                 case ProtocolType.HttpsUnsecure:
-                    stream = thCli.GetSslStream(
+                    stream = tcpClient.GetSslStream(
                         (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
 
                     try
@@ -42,7 +42,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     X509Certificate2Collection certs;
                     try
                     {
-                        stream = thCli.GetSslStream(
+                        stream = tcpClient.GetSslStream(
                         (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
 
                         // The pair goes through PKCS#12: under Mono, CopyWithPrivateKey drops a key
@@ -84,7 +84,7 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     return stream;
                 default: //Other stream types currently unhandled
                     // Plain TCP for any other protocol, with no TLS at all.
-                    return thCli.GetStream();
+                    return tcpClient.GetStream();
             }
         }
     }
