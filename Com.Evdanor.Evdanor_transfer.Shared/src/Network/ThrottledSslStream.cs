@@ -92,30 +92,29 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         /// <param name="count"></param>
         public override void Write(byte[] buffer, int offset, int count)
         {
-            int s = 0;
+            int sent = 0;
             int bufferSize = MaxPartSize();
             LoggerManager.Log.Trace("Uploading " + count + " byte under a " + Bandwith + " o/s upload !");
-            while (s < count)
+            while (sent < count)
             {
-                LoggerManager.Log.Write(LoggerLevel.MegaTrace, "Bandwith : " + Bandwith + " state :  " + (s / 1024) + " / " + (count / 1024) + "ko");
+                LoggerManager.Log.Write(LoggerLevel.MegaTrace, "Bandwith : " + Bandwith + " state :  " + (sent / 1024) + " / " + (count / 1024) + "ko");
                 if (_configuration.Task.ShouldClose())
                     throw new Exception("Uploading stopped due to the programm's end !");
                 // The chunk size is fixed once per Write. Cancellation is checked before each
                 // chunk, so a stop request ends the write after at most one more chunk. Progress
                 // is added only after a chunk has been written.
-                int i = Math.Min(bufferSize, count - s);
-                base.Write(buffer, offset + s, i);
-                s += i;
+                int chunk = Math.Min(bufferSize, count - sent);
+                base.Write(buffer, offset + sent, chunk);
+                sent += chunk;
 
-                _configuration.Progress += i;
+                _configuration.Progress += chunk;
 
                 if (Bandwith > 0)
                 {
                     // Pauses in proportion to the bytes just sent. Example: 10000 bytes at 100000
                     // o/s waits 1000*10000/100000 = 100 ms. Each chunk takes its own share of a
                     // second, so the average rate tends toward Bandwith.
-                    long t = 1000L * i;
-                    _configuration.Task.Wait((int)(t / Bandwith));
+                    _configuration.Task.Wait((int)(1000L * chunk / Bandwith));
                 }
                 else
                 {

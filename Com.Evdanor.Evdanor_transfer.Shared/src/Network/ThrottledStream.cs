@@ -74,28 +74,27 @@ namespace Com.Evdanor.Evdanor_transfer.Network
         /// <param name="count"></param>
         public override void Write(byte[] buffer, int offset, int count)
         {
-            int s = 0;
+            int sent = 0;
             int bufferSize = MaxPartSize();
             LoggerManager.Log.Trace("Uploading " + count + " byte under a " + Bandwith + " o/s upload !");
-            while (s < count)
+            while (sent < count)
             {
-                LoggerManager.Log.Write(LoggerLevel.MegaTrace, "Bandwith : " + Bandwith + " state :  " + (s / 1024) + " / " + (count / 1024) + "ko");
+                LoggerManager.Log.Write(LoggerLevel.MegaTrace, "Bandwith : " + Bandwith + " state :  " + (sent / 1024) + " / " + (count / 1024) + "ko");
                 if (_configuration.Task.ShouldClose())
                     throw new Exception("Uploading stopped due to the programm's end !");
                 // The last chunk takes whatever remains. Example: 25000 bytes in 10000-byte chunks
                 // is written as 10000, 10000, 5000.
-                int i = Math.Min(bufferSize, count - s);
-                base.Write(buffer, offset + s, i);
-                s += i;
+                int chunk = Math.Min(bufferSize, count - sent);
+                base.Write(buffer, offset + sent, chunk);
+                sent += chunk;
                 
-                _configuration.Progress += i;
+                _configuration.Progress += chunk;
                 
                 if (Bandwith > 0)
                 {
-                    // Waits i/Bandwith seconds per chunk: 5000 bytes at 50000 o/s waits 100 ms.
+                    // Waits chunk/Bandwith seconds per chunk: 5000 bytes at 50000 o/s waits 100 ms.
                     // When unthrottled, only a 1 ms pause separates chunks.
-                    long t = 1000L * i;
-                    _configuration.Task.Wait((int)(t / Bandwith));
+                    _configuration.Task.Wait((int)(1000L * chunk / Bandwith));
                 }
                 else
                 {
