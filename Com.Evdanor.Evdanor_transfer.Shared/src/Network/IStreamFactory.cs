@@ -10,9 +10,9 @@ namespace Com.Evdanor.Evdanor_transfer.Network
 		/// <summary>
 		/// Open a stream ready to send data
 		/// </summary>
-		/// <param name="self">Server configuration</param>
+		/// <param name="configuration">Server configuration</param>
 		/// <param name="connectionTimeout">Timeout</param>
 		/// <returns>An open stream</returns>
-		Stream GetStream( IServerConfiguration self , int connectionTimeout );
+		Stream GetStream( IServerConfiguration configuration , int connectionTimeout );
 	}
 }

@@ -11,22 +11,22 @@ namespace Com.Evdanor.Evdanor_transfer.Network
     /// </summary>
     public class StreamFactory : IStreamFactory
     {
-        public Stream GetStream(IServerConfiguration self, int connectionTimeout)
+        public Stream GetStream(IServerConfiguration configuration, int connectionTimeout)
         {
-            ThrottledTcpClient tcpClient = self.GetTcpClient(connectionTimeout);
+            ThrottledTcpClient tcpClient = configuration.GetTcpClient(connectionTimeout);
             SslStream stream;
-            switch (self.Protocol)
+            switch (configuration.Protocol)
             {
                 case ProtocolType.Https:
                 case ProtocolType.HttpsUnsecure:
                     stream = tcpClient.GetSslStream(
-                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
+                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, configuration));
 
                     try
                     {
                         // The last argument turns on certificate revocation checking; the callback
                         // makes the final decision.
-                        stream.AuthenticateAsClient(HttpTools.GetHost(self.UrlHost), null, TlsVersionSelector.AllowedTls, true);
+                        stream.AuthenticateAsClient(HttpTools.GetHost(configuration.UrlHost), null, TlsVersionSelector.AllowedTls, true);
                     }
                     catch (System.Exception e)
                     {
@@ -43,13 +43,13 @@ namespace Com.Evdanor.Evdanor_transfer.Network
                     try
                     {
                         stream = tcpClient.GetSslStream(
-                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, self));
+                        (sender, certificate, chain, sslPolicyErrors) => CryptoManager.ValidateServerCertificate(sender, certificate, chain, sslPolicyErrors, configuration));
 
                         // The pair goes through PKCS#12: under Mono, CopyWithPrivateKey drops a key
                         // whose D, DP, DQ or InverseQ has a leading zero byte (a few keys in a hundred).
                         var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
-                        store.SetKeyEntry("", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(EvdanorAuthManager.Singleton.GetKey(self.Guid).Private),
-                            new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(self.Guid)))) });
+                        store.SetKeyEntry("", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(EvdanorAuthManager.Singleton.GetKey(configuration.Guid).Private),
+                            new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(CryptoManager.PemToBytes(EvdanorAuthManager.Singleton.GetCert(configuration.Guid)))) });
                         using (var pfx = new MemoryStream())
                         {
                             store.Save(pfx, new char[0], new Org.BouncyCastle.Security.SecureRandom());
@@ -68,8 +68,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network
 
                     try
                     {
-                        Logging.LoggerManager.Log.Write(Logging.LoggerLevel.MegaTrace, "[TLS] : Authenticating as client to : " + HttpTools.GetHost(self.UrlHost));
-                        stream.AuthenticateAsClient(HttpTools.GetHost(self.UrlHost), certs, TlsVersionSelector.AllowedEvdanorTls, true);
+                        Logging.LoggerManager.Log.Write(Logging.LoggerLevel.MegaTrace, "[TLS] : Authenticating as client to : " + HttpTools.GetHost(configuration.UrlHost));
+                        stream.AuthenticateAsClient(HttpTools.GetHost(configuration.UrlHost), certs, TlsVersionSelector.AllowedEvdanorTls, true);
                     }
                     catch (System.Exception e)
                     {
