@@ -101,8 +101,8 @@ namespace Com.Evdanor.Evdanor_transfer.Network {
 
 			//Nouvelle version
 			if (host.Contains(".transfert.")) {
-				var firstPart = ".transfert.";
-				return host.Substring(host.LastIndexOf(firstPart) + firstPart.Length);
+				var separator = ".transfert.";
+				return host.Substring(host.LastIndexOf(separator) + separator.Length);
 			}
 
 			//Cas transferEnterprise / myevdanor
