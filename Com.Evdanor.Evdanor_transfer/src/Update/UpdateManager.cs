@@ -53,7 +53,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
         /// <returns>The evdanor configuration, null if not found</returns>
         private static Server GetEvdanorConfiguration()
         {
-            // The first server that uses BrainWeb or SFTP and is currently connected wins; the
+            // The first server that uses HttpsEvdanor or SftpEvdanor and is configured wins; the
             // order of the container decides which one is used when several match.
             var configurations = EntityContainer<Server>.GetEntities(null);
             foreach (Server conf in configurations)
@@ -232,7 +232,7 @@ namespace Com.Evdanor.Evdanor_transfer.Update
                     string lastSignature = GetLastSignature(current);
                     if (lastSignature == null) continue; // Evdanor not set
 
-                    // Any stored status other than None, including Error, blocks retries for that
+                    // Any stored status other than NotDownloaded, including Error, blocks retries for that
                     // signature. A failed installer is only retried after a new one is published.
                     if (_statusCache.Get(lastSignature) != UpdateStatus.NotDownloaded) continue; // Already updating or up to date
 

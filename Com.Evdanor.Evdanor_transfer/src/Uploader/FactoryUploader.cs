@@ -43,7 +43,7 @@ namespace Com.Evdanor.Evdanor_transfer.Uploader
 		/// <param name="conf">Configuration used.</param>
 		public string GetZipExtension(IServerConfiguration conf)
 		{
-			// Only the two Brain protocols get "mac". Every other protocol, HTTPS_EDGE and SFTP
+			// Only the two Brain protocols get "mac". Every other protocol, HttpsUnsecure and Sftp
 			// included, gets "zip".
 			switch (conf.Protocol) {
 			case ProtocolType.HttpsEvdanor:
