@@ -100,7 +100,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
 
 		public void UpdateProxy()
 		{
-			// All four proxy rows show at 35 unless NoProxy hides them.
+			// All four proxy rows show at 35 unless None hides them.
 			GridLength size = (GridLength)NetworkingConfig.GridConv.ConvertFromString("35");
 			if (_viewModel.Proxy == ProxyTypeInterface.None)
 			{

@@ -137,7 +137,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                         EvdanorServerNameSize.Height = GridLength.Auto;
                     }
                 });
-	            // While auth is in progress (neither None nor Done), this keeps polling. It waits
+	            // While auth is in progress (neither NotConfigured nor Configured), this keeps polling. It waits
 	            // up to 1000 ms for a stop request and reschedules unless the task was asked to
 	            // close.
 	            if (status != SSO.BrainAuthStatus.NotConfigured && status != SSO.BrainAuthStatus.Configured) {
@@ -160,7 +160,7 @@ namespace Com.Evdanor.Evdanor_transfer.Interface.Configuration
                 return;
             }
 	        // These two protocols take their layout from the auth status. All others use a fixed
-	        // layout, and only PATH shows the directory row.
+	        // layout, and only Sftp shows the directory row.
 	        if (_viewModel.Protocol == ProtocolType.HttpsEvdanor ||
 	            _viewModel.Protocol == ProtocolType.SftpEvdanor) {
                 SftpDirectory.Height = new GridLength(0);
